@@ -206,7 +206,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
         /// <summary>
         /// Forwards the realignment direction together with the reference line it applies to.
         /// </summary>
-        public override async Task<DomainEvent> ComandoRealinharAlterado(IdentidadeDispositivoControlando identidade, DirecaoDeRealinhamentoModelo direcaoDeRealinhamentoModelo, GeoPolyLine2D linhaReferencia, CancellationToken cancellationToken)
+        public async Task<DomainEvent> ComandoRealinharAlterado(IdentidadeDispositivoControlando identidade, DirecaoDeRealinhamentoModelo direcaoDeRealinhamentoModelo, GeoPolyLine2D linhaReferencia, CancellationToken cancellationToken)
         {
             if (identidade.IdentidadeTipoControlador.IdentidadeTipoAplicacao != FabricaIdentidadeTipoAplicacao.Veiculo)
                 return new ControladorNaoEncontrado(identidade);
@@ -266,7 +266,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
         /// <summary>
         /// Forwards a state-machine command for the guidance controller.
         /// </summary>
-        public override async Task<DomainEvent> ComandoVeiculoComandoMaquinaDeEstadosAlterado(IdentidadeDispositivoControlando identidade, ComandoMaquinaDeEstadosModelo comandoMaquinaDeEstadosModelo, CancellationToken cancellationToken)
+        public async Task<DomainEvent> ComandoVeiculoComandoMaquinaDeEstadosAlterado(IdentidadeDispositivoControlando identidade, ComandoMaquinaDeEstadosModelo comandoMaquinaDeEstadosModelo, CancellationToken cancellationToken)
         {
             if (identidade.IdentidadeTipoControlador.IdentidadeTipoAplicacao != FabricaIdentidadeTipoAplicacao.Veiculo)
                 return new ControladorNaoEncontrado(identidade);

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Solribex.Mathematics.Model.Geographic;
 using Solribex.Maquina.Controladores.Modelo.AgregadoControladoresEspecificos;
 using Solribex.Maquina.Controladores.Modelo.Veiculo.Enum;
+using Solribex.Maquina.Controladores.Modelo.Veiculo.Extensions;
 
 namespace Solribex.Maquina.Controladores.Modelo.Veiculo
 {
@@ -39,7 +40,12 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                         // enabled. The client is still told the result so it can stop its sensor.
                         var bordaduraCreated = await CriarBordadura().NoSync();
                         await eventoDominioControladorVeiculo.BordaduraCriadaNaoCriada(identidade, bordaduraCreated).WithSync();//Sinaliza para parar o sensor do cliente
-                        if (bordaduraCreated) state.CurrentState = ControladorEstado.AguardarComandoBordadura;//Sucesso muda de estado
+                        if (bordaduraCreated)
+                        {
+                            habilitarGravacao = false;
+                            this.tipoGravacao = TipoGravacao.Nenhum;
+                            state.CurrentState = ControladorEstado.AguardarComandoBordadura;//Sucesso muda de estado
+                        }
                         //Fracasso permanece em 'CriarBordadura' aguardando fechar bordadura corretamente, que atualmente não é implementado para chamar esse evento.
                         pausarGravacao = false;
                     }
@@ -93,11 +99,10 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
             linhaCriacaoBordadura = GeoPolyLine2D.Zero;
 
             // Only a polygon with positive area counts as a boundary. On false, contorno keeps the
-            // rejected polygon.
+            // rejected polygon. On true it is saved to the job with its area and published.
             if (contorno != null && contorno.TotalAreaMeterSq > 0)
             {
-                await eventoDominioControladorVeiculo.BordaduraCriada(identidade, linhaCriacaoBordadura, contorno).NoSync();
-                return true;
+                return await CriarBordadura(contorno, CancellationToken.None).NoSync();
             }
             return false;
         }
@@ -143,7 +148,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                     // Adds the last position so the curve ends where the vehicle stopped, not at
                     // the last point that simplification kept.
                     if (lastVeiclePosition != null) linhaCriacaoLinhasAb.AddPoint((Position2D)lastVeiclePosition); // Garantir que a linha esteja sendo finalizada adicionando a última posição do veículo se ela existir
-                    linhaCriacaoLinhasAb = linhaCriacaoLinhasAb.Simplify(distanciaSimplifyMeter, deltaAngulo);
+                    linhaCriacaoLinhasAb = linhaCriacaoLinhasAb.SimplifySeba(distanciaSimplifyMeter, deltaAngulo);
                     eventoDominioControladorVeiculo.LinhaAbCriada(identidade, linhaCriacaoLinhasAb).NoSync();
                     // These calls are not awaited. GuardarListaLinhas may run before
                     // CriarLinhasParalelas has finished filling linhasParalelas, and the state
@@ -175,7 +180,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                     linhasParalelas.Clear();
 
                     eventoDominioControladorVeiculo.MarcarB(identidade, pontoB!.Value).NoSync();
-                    linhaCriacaoLinhasAb = linhaCriacaoLinhasAb.Simplify(distanciaSimplifyMeter, deltaAngulo);
+                    linhaCriacaoLinhasAb = linhaCriacaoLinhasAb.SimplifySeba(distanciaSimplifyMeter, deltaAngulo);
                     eventoDominioControladorVeiculo.LinhaAbCriada(identidade, linhaCriacaoLinhasAb).NoSync();
                     CriarLinhasParalelas().NoSync();
                     GuardarListaLinhas().NoSync();
@@ -198,20 +203,20 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                 id: ControladorEstado.MarcarCurvaA,
                 onEntry: state =>
                 {
-                    // Recording into the track stops when A is marked. For curves, the points
-                    // between A and B come from the MarcarCurvaB finish and from whatever buffer
-                    // linhaCriacaoLinhasAb already holds.
-                    tipoGravacao = TipoGravacao.Nenhum;
-                    habilitarGravacao = false;
+                    // Recording into the track starts from an empty line when A is marked, so the
+                    // points between A and B are the ones each tick records, and MarcarCurvaB adds
+                    // the last position.
+                    linhaCriacaoLinhasAb = GeoPolyLine2D.Zero;
+                    contPontosGravacao = 0;
+                    tipoGravacao = TipoGravacao.LinhaAb;
+                    habilitarGravacao = true;
                     Console.WriteLine($"Marcou A: {pontoA}");
                     eventoDominioControladorVeiculo.MarcarA(identidade, pontoA!.Value, currentTipoDeLinha).NoSync();
                     eventoDominioControladorVeiculo.IniciarCalculoDistanciaCurva(identidade).NoSync();
-                    state.CurrentState = ControladorEstado.MarcarCurvaB;
                 },
-                onUpdate: _ =>
-                {
-
-                },
+                // Waits for B more than 10 m from A (then MarcarCurvaB builds the curve), restarts
+                // the curve on MarcarA and stops recording on Cancelar.
+                onUpdate: MarcarLinhaB,
                 onExit: _ =>
                 {
                 }
@@ -280,6 +285,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                 id: ControladorEstado.RecordCurvaLivre,
                 onEntry: state =>
                 {
+                    linhaCriacaoLinhasAb = GeoPolyLine2D.Zero;
                     habilitarGravacao = true;
                     // Publishing A here makes the start point show on the work screen. pontoA must
                     // be non-null.
@@ -308,6 +314,12 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                             // appending points while in AguardarComandoCurvaLivre until a new
                             // recording resets the state.
                             state.CurrentState = ControladorEstado.AguardarComandoCurvaLivre;
+                        }
+                        else
+                        {
+                            // Cancelar (and StopGravarCurvaLivre) go through the older handler:
+                            // Cancelar stops recording, clears the curve and returns to waiting.
+                            StopGravarCurvaLivre(state);
                         }
                     }
                 },
@@ -367,12 +379,10 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                     habilitarGravacao = false;
                     eventoDominioControladorVeiculo.MarcarA(identidade, pontoA!.Value, currentTipoDeLinha).NoSync();
                     eventoDominioControladorVeiculo.IniciarCalculoDistanciaReta(identidade).NoSync();
-                    state.CurrentState = ControladorEstado.MarcarLinhaB;
                 },
-                onUpdate: _ =>
-                {
-
-                },
+                // Waits for B more than 10 m from A (then MarcarLinhaB builds the line); Cancelar
+                // clears and returns to waiting.
+                onUpdate: MarcarCurvaB,
                 onExit: _ =>
                 {
                 }
@@ -558,18 +568,17 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                             checkAutoCloseBordadura = linhaCriacaoBordadura.StartPosition != null && (((Position2D)linhaCriacaoBordadura.StartPosition).SingletonCentralMathematics() - lastVeiclePosition!.Value.SingletonCentralMathematics()).DistanceBase >= toleranceEnterCloseBordadura;
                         }
                         
-                        // Closing by proximity runs the same steps as the FecharBordadura command.
-                        // The command is then set so that the IniciarBordadura state sees
-                        // FecharBordadura on its update. The early return skips
-                        // contPontosGravacao++ for this tick.
+                        // Closing by proximity runs the same steps as the FecharBordadura command:
+                        // the command is set and the IniciarBordadura state sees FecharBordadura on
+                        // the update run here. The early return skips contPontosGravacao++ for this
+                        // tick.
                         if (checkCloseBordadura)
                         {
                             //Finalização da bordadura por proximidade de distancias
-                            await CriarBordadura().NoSync();
-                            await eventoDominioControladorVeiculo.BordaduraCriadaNaoCriada(identidade, true, cancellationToken).WithSync();//Sinaliza para parar o sensor do cliente
-                            bool status = await230client(MensagemCodigoMacroAplicacaoRecurso.FINALIZADA_BORDADURA_CRIADA);
+                            bool status = await EnviarMensagemMacro(MensagemCodigoMacroAplicacaoRecurso.FINALIZADA_BORDADURA_CRIADA);
                             if (status) await EnviarMensagemVoz(ControladorMensagemTextoFalaModelo.BORDADURA_CRIADA).NoSync();
                             comando = ComandoMaquinaDeEstadosModelo.FecharBordadura;
+                            maquinaDeEstados!.Update();
                             return;
                         }
                         else
@@ -596,7 +605,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                 else if (tipoGravacao == TipoGravacao.LinhaAb && lastVeiclePosition != null)
                 {
                     linhaCriacaoLinhasAb.AddPoint((Position2D)lastVeiclePosition);
-                    linhaCriacaoLinhasAb = linhaCriacaoLinhasAb.Simplify(distanciaSimplifyMeter, deltaAngulo);
+                    linhaCriacaoLinhasAb = linhaCriacaoLinhasAb.SimplifySeba(distanciaSimplifyMeter, deltaAngulo);
                     eventoDominioControladorVeiculo.LinhaAbCriada(identidade, linhaCriacaoLinhasAb);
                 }
                 contPontosGravacao++;

@@ -9,28 +9,15 @@ using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo;
 using Solribex.Maquina.Controladores.Modelo.AgregadoControladores;
 using Solribex.Maquina.Controladores.Modelo.AgregadoControladoresEspecificos;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Eventos;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.DispositivosControlando;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.RotulosTipoAplicacao;
-using Solribex.Maquina.Mensagens.ModuloControlador.TiposAplicacao.Eventos;
-using Solribex.Maquina.Mensagens.ModuloControlador.TiposAplicacao.Dados.Parametros;
-using Solribex.Maquina.Mensagens.ModuloControlador.TiposAplicacao;
 using Solribex.Maquina.Mensagens.ModuloCapacidade.Trabalhos.Dados;
 using Solribex.Maquina.Mensagens.ModuloCapacidade.Trabalhos;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso;
-using Solribex.Mathematics.Model.Dimensions.Angle;
 using Solribex.Mathematics.Model.Geographic;
-using Solribex.Mathematics.Model.Dimensions.Velocity;
 using Solribex.Mathematics.Model.Dimensions.Length;
-using Solribex.Mathematics.Model.Dimensions.Time;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.AlarmesDispositivoControlando;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.TiposAplicacao;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.Trabalhos;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.IndicadoresDispositivoControlando;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.SensoresDispositivoControlando;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.EventosCorrecaoDeRealinhamento;
 
 namespace Solribex.Maquina.Controladores.Modelo.Veiculo
 {

@@ -9,21 +9,16 @@ using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.Indic
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.Sensores;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.TiposAplicacao;
 using Solribex.Maquina.Controladores.Modelo.AgregadoControladores;
-using Solribex.Maquina.Controladores.Modelo.Implementos.Enum;
 using Solribex.Maquina.Controladores.Modelo.Veiculo.AgregadoVeiculo;
 using Solribex.Maquina.Controladores.Modelo.Veiculo.Enum;
+using Solribex.Maquina.Controladores.Modelo.Veiculo.Extensions;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados;
-using Solribex.Mathematics.Infraestrutura.KDTree.Typed.DoublePrecision;
-using Solribex.Mathematics.Model.Algebra.DoublePrecision;
 using Solribex.Mathematics.Model.Dimensions.Length;
 using Solribex.Mathematics.Model.Dimensions.PlaneAngle;
-using Solribex.Mathematics.Model.Dimensions.SmallArea;
 using Solribex.Mathematics.Model.Geographic;
 using Solribex.Mathematics.Model.Geometry.DoublePrecision;
-using Solribex.Maquina.Controladores.Modelo.Alarmes.Enum;
 using Solribex.Maquina.Cadastro.DominioCapacidade.Mensagens.ModuloBase.Trabalhos.Dados;
 using Solribex.Mathematics.Model.TimeDate;
-using Solribex.Maquina.Mensagens.ModuloOperacao.ApontamentosAlarmeResumido.Dados;
 
 namespace Solribex.Maquina.Controladores.Modelo.Veiculo
 {
@@ -48,17 +43,18 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
 
             var distances = new Collection<Tuple<int, int, float>>();
 
+            // With no passes the tree is empty, so the all-zero marker is returned before querying it.
+            if (linhasParalelas.Count == 0)
+            {
+                return new Tuple<int, int, float, bool>(0, 0, 0, false);
+            }
+
             // The tree is queried for all its entries, not only the nearest one, so the entry for
             // the selected pass is always among the results. Item1 is the pass index and Item2 is
             // the vertex index nearest the position.
             var proximasLinhas = linhasParalelasIndexesKdTree.NearestNeighbours(controlador.StatusPosicao.Posicao.Value, linhasParalelasIndexesKdTree.Size)
                 .Select(x => x.Value)
                 .First(y => y.Item1 == currentLinhaSelecionada);
-
-            if (linhasParalelas.Count == 0)
-            {
-                return new Tuple<int, int, float, bool>(0, 0, 0, false);
-            }
             var linhasArray = linhasParalelas.ToArray();
 
             distances.Add(new Tuple<int, int, float>(proximasLinhas.Item1, proximasLinhas.Item2,

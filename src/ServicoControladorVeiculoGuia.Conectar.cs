@@ -1,31 +1,25 @@
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.Dispositivos.Sensores;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.Alarmes;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.Indicadores;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.Sensores;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.TiposAplicacao;
 using Solribex.Maquina.Controladores.Modelo.AgregadoControladores.Avisos;
 using Solribex.Maquina.Controladores.Modelo.AgregadoControladoresEspecificos;
-using Solribex.Mathematics.Model.Dimensions.Angle;
 using Solribex.Mathematics.Model.Dimensions.Area;
 using Solribex.Mathematics.Model.Dimensions.Length;
 using Solribex.Mathematics.Model.Geographic;
 using Solribex.Mathematics.Model.Geometry.DoublePrecision;
 using System;
 using System.Threading.Tasks;
-using Solribex.Framework.Infraestrutura;
-using Solribex.Framework.Modelo.Notificacoes;
 using Solribex.Framework.Modelo;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados;
-using Solribex.Maquina.Mensagens.ModuloHardware.Receptores.Dados;
 using Solribex.Maquina.Controladores.Modelo.AgregadoControladores;
 using System.Threading;
 using System.Collections.Immutable;
+using Solribex.Maquina.Controladores.Modelo.Veiculo.Extensions;
 
 namespace Solribex.Maquina.Controladores.Modelo.Veiculo
 {
-    public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecificoVeiculo<
-        MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo,
-        IndicadoresVeiculo, SensoresVeiculo>
+    public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecificoVeiculo
     {
 
         protected async Task<DomainEvent> MudouContorno(IdentidadeDispositivoControlando identidadeDispositivoControlando, bool direitaBuffer, CancellationToken cancellationToken)
@@ -44,7 +38,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                 // direitaBuffer is true and to the left otherwise; a 12 m implement moves it by 6
                 // m.
                 var linha = Solribex.Mathematics.Model.Geographic.GeoUtmConversion.TranslateX(contorno.GeoPolyLine2D, direitaBuffer ? new Metre(larguraImplemento / 2) : new Metre(-larguraImplemento / 2));
-                linha = linha.Simplify(distanciaSimplifyMeter, deltaAngulo);
+                linha = linha.SimplifySeba(distanciaSimplifyMeter, deltaAngulo);
                 this.contorno = new GeoPolygon2D(ref linha);
                 // The new outline is stored in the work data before the area is saved, so if the
                 // controller is gone after this point, the outline has already changed while the
@@ -63,7 +57,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                 }
 
                 // coloca a area do contorno. Ele é calculado a partir do poligono pois ele faz a simplificacao
-                controladorVeiculo.Indicador.AreaContorno = (float)new SquareMetre(poly2d.Area()).ToHectare().Value;
+                controladorVeiculo.Indicador.AreaContorno = indicadorAreaContorno = (float)new SquareMetre(poly2d.Area()).ToHectare().Value;
                 await servicoControlador.Repositorio.Salvar(controladorVeiculo, CancellationToken.None).NoSync();
                 await eventoDominioControladorVeiculo.BordaduraCriada(identidade, this.linhaCriacaoBordadura, contorno, passaInvalido: true, CancellationToken.None).NoSync();
             }
@@ -99,7 +93,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                 }
 
                 // coloca a area do contorno. Ele é calculado a partir do poligono pois ele faz a simplificacao
-                controladorVeiculo.Indicador.AreaContorno = (float)new SquareMetre(poly2d.Area()).ToHectare().Value;
+                controladorVeiculo.Indicador.AreaContorno = indicadorAreaContorno = (float)new SquareMetre(poly2d.Area()).ToHectare().Value;
                 await servicoControlador.Repositorio.Salvar(controladorVeiculo, CancellationToken.None).NoSync();
 
                 await eventoDominioControladorVeiculo.BordaduraCriada(identidade, this.linhaCriacaoBordadura, contorno, passaInvalido: true, CancellationToken.None).NoSync();

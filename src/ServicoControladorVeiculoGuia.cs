@@ -1,19 +1,15 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Collections.ObjectModel;
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Framework.Modelo;
-using Solribex.Mathematics.Infraestrutura.Spatials;
 using Solribex.Mathematics.Model.Geographic;
-using Solribex.Mathematics.Model.Location;
 using Solribex.Mathematics.Model.TimeDate;
 using Solribex.Maquina.Cadastro.DominioCapacidade.Mensagens.ModuloBase.Trabalhos;
 using Solribex.Maquina.Cadastro.DominioCapacidade.Mensagens.ModuloBase.Trabalhos.Dados;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.Alarmes;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.Direcionamento;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.Indicadores;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.Sensores;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.ServicoNotificador;
-using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.ServicoNotificador.Notificacoes;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.TiposAplicacao;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.TrabalhosPorAplicacao;
 using Solribex.Maquina.Mensagens.ModuloCapacidade.Trabalhos.Dados;
@@ -21,15 +17,120 @@ using Solribex.Maquina.Mensagens.ModuloCapacidade.TrabalhosPorAplicacao;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados;
 using Solribex.Maquina.Controladores.Modelo.AgregadoControladores;
 using Solribex.Maquina.Controladores.Modelo.AgregadoControladores.Avisos;
-using Solribex.Maquina.Controladores.Modelo.AgregadoTiposAplicacao;
 using Solribex.Maquina.Controladores.Modelo.Veiculo.AgregadoVeiculo;
-using Solribex.Maquina.Controladores.Modelo.Interface;
-using Solribex.Maquina.Controladores.Modelo.ServicoNotificador;
+using Solribex.Maquina.Controladores.Modelo.Veiculo.Enum;
+using Solribex.Maquina.Controladores.Modelo.AgregadoControladoresEspecificos;
+using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.ComponentesTeorico;
+using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.TiposAplicacao;
+using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.TiposControlador;
+using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Eventos;
+using Solribex.Maquina.Mensagens.ModuloControlador.TiposControlador.Dados;
+using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao.Eventos;
+using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso.Eventos;
+using Solribex.Mathematics.Infraestrutura.KDTree.Typed;
+using Solribex.Mathematics.Model.Dimensions.Length;
+using Solribex.Mathematics.Model.Dimensions.PlaneAngle;
+using Solribex.Mathematics.Model.Dimensions.Speed;
 
 namespace Solribex.Maquina.Controladores.Modelo.Veiculo;
 
 public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecificoVeiculo
 {
+    /// <summary>
+    /// How often the timer runs CheckAlarmes, which records the vehicle's last position into the
+    /// line being made.
+    /// </summary>
+    public static readonly TimeSpan PeriodoTimer = TimeSpan.FromMilliseconds(100);
+
+    /// <summary>
+    /// Step of one left, right, forward or back realignment, in metres.
+    /// </summary>
+    private const double PassoRealinhamento = 0.01;
+
+    private readonly Bus bus;
+    private readonly ServicoControlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> servicoControlador;
+    private readonly EventoDominioControladorVeiculo eventoDominioControladorVeiculo;
+
+    /// <summary>
+    /// Type identity this service claims: vehicle application, variant 1 (guidance). Inicializado
+    /// ignores controllers of any other type.
+    /// </summary>
+    private readonly IdentidadeTipoControlador identidadeTipoControlador = new(FabricaIdentidadeTipoAplicacao.Veiculo, 1);
+
+    private readonly SemaphoreSlim exclusivo = new(1, 1);
+    private IdentidadeDispositivoControlando? identidade;
+    private DisposableContainer? disposable;
+    private Timer? timer;
+    private StateMachine<ControladorEstado>? maquinaDeEstados;
+    private bool controladorInicializado;
+    private bool controladorRun;
+
+    // Máquina de estados e gravação
+    private ComandoMaquinaDeEstadosModelo? comando;
+    private ComandoVeiculo.TipoDeLinhaModelo currentTipoDeLinha;
+    private Position2D? pontoA;
+    private Position2D? pontoB;
+    private Position2D? lastVeiclePosition;
+    private GeoPolyLine2D linhaCriacaoLinhasAb = GeoPolyLine2D.Zero;
+    private GeoPolyLine2D linhaCriacaoBordadura = GeoPolyLine2D.Zero;
+    private GeoPolygon2D contorno = GeoPolygon2D.Zero;
+    private bool habilitarGravacao;
+    private bool pausarGravacao;
+    private TipoGravacao tipoGravacao;
+    private int contPontosGravacao;
+    private bool checkAutoCloseBordadura;
+    private ConfiguracaoRenderizacao? renderConfig;
+    private bool Acordo { get; set; }
+
+    // Linhas paralelas
+    private LinkedList<GeoPolyLine2D> linhasParalelas = new();
+    private KDTree<Tuple<int, int>> linhasParalelasIndexesKdTree = new();
+    private int currentSelectedLineIndex;
+    private int zeroLineIndex;
+    private int proximaLinhaSelecionada;
+    private bool linhasGuiaCriadas;
+    private bool linhasPatternImportadas;
+    private double larguraImplemento;
+    private Metre distanciaExtensao;
+    private readonly int numberOfExtraPointsPerLine = 3;
+    private readonly Metre extensionDistancePerPoint = new(10);
+    private readonly Metre distanciaSimplifyMeter = new(0.5);
+    private readonly ArcDegree deltaAngulo = new(100);
+
+    // Trabalho e parâmetros
+    private Trabalho? trabalhoAtual;
+    private bool primeiraLinhaAbInicializada;
+    private ParametroTipoAplicacaoVeiculo parametrosAtuaisVeiculoGuia = new();
+    private double correcaoDeRealinhamentoXConta;
+    private double correcaoDeRealinhamentoYConta;
+
+    // Indicadores
+    private KilometrePerHour velocidadeMinima;
+    private readonly Stopwatch tempoPerdidaSinhal = new();
+    private readonly Stopwatch tempoParadoStopwatch = new();
+    private readonly Stopwatch tempoTrabalhandoStopwatch = new();
+    private readonly Stopwatch tempoTransladoStopwatch = new();
+    private float initialTempoTrabalhando;
+    private float initialTempoParado;
+    private float initialTempoTranslado;
+    private float indicadorTempoTrabalhando;
+    private float indicadorTempoParado;
+    private float indicadorTempoTranslado;
+    private float indicadorDistanciaPercorrida;
+    private float indicadorDistanciaTrabalhada;
+    private float indicadorAreaTrabalhada;
+    private float indicadorVelocidadeMaxima;
+    private float indicadorVelocidadeMedia;
+    private float indicadorAreaContorno;
+    private Position2D posicaoAnteriorStatusOn;
+
+    public ServicoControladorVeiculoGuia(Bus bus, ServicoControlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> servicoControlador, EventoDominioControladorVeiculo eventoDominioControladorVeiculo)
+    {
+        this.bus = bus;
+        this.servicoControlador = servicoControlador;
+        this.eventoDominioControladorVeiculo = eventoDominioControladorVeiculo;
+    }
+
     public async Task<DomainEvent> ComandoVeiculoImportarLinhasAlterado(IdentidadeDispositivoControlando? identidadeDispositivoControlando, Collection<GeoPolyLine2D> linhasGuia, bool salvarInfoPlanejamento, CancellationToken cancellationToken)
     {
         if (identidade == null || linhasGuia == null)
@@ -52,7 +153,9 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
         // All-zero tuple used as the "nothing selected" marker. If the settled selection equals
         // it, nothing is saved or announced.
         var selecao = Tuple.Create(0, 0, 0f, false);
-        var currentIndexLinhaASeguir = SelecaoLinhaParalelaAtual(controlador);
+        // The search starts from the first imported line; the index of the previous set may not
+        // exist in the new one.
+        var currentIndexLinhaASeguir = SelecaoLinhaParalelaAtual(controlador, 0);
 
         Tuple<int, int, float, bool> lastIndexLinhaASeguir;
         int selectedLineIndex;
@@ -221,6 +324,490 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
     /// </summary>
     private void TimerCallBack(object? state)
     {
-        CheckAlarmes(CancellationToken.None);
+        // Ticks and commands change the same guidance state, so a tick waits for the command or
+        // tick being handled.
+        ExecutarExclusivo(() => CheckAlarmes(CancellationToken.None)).NoSync();
+    }
+
+    public void Dispose()
+    {
+        // Stops the timer and the bus handlers; later callbacks and commands find no identity and
+        // change nothing.
+        timer?.Dispose();
+        timer = null;
+        disposable?.Dispose();
+        disposable = null;
+        controladorInicializado = false;
+        identidade = null;
+    }
+
+    public async Task Inicializado(Controlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> ctrl, CancellationToken cancellationToken)
+    {
+        if (identidadeTipoControlador != ctrl.DispositivoControlando.Identidade.IdentidadeTipoControlador)
+            return;
+
+        // Stored before the lookup, as the other vehicle services do; with no controller nothing is
+        // registered and no timer runs.
+        identidade = ctrl.DispositivoControlando.Identidade;
+
+        var controlador = await servicoControlador.Repositorio.ObterParaSalvar(identidade, cancellationToken).NoSync();
+        if (controlador == null)
+            return;
+
+        // The realignment corrections start from the stored ones, so each realignment adds to them.
+        parametrosAtuaisVeiculoGuia = controlador.DispositivoControlando.Parametros.Clone();
+        larguraImplemento = parametrosAtuaisVeiculoGuia.LarguraImplemento.GetValueOrDefault();
+        distanciaExtensao = new Metre(larguraImplemento / 2);
+        correcaoDeRealinhamentoXConta = parametrosAtuaisVeiculoGuia.CorrecaoDeRealinhamentoX.GetValueOrDefault();
+        correcaoDeRealinhamentoYConta = parametrosAtuaisVeiculoGuia.CorrecaoDeRealinhamentoY.GetValueOrDefault();
+        trabalhoAtual = controlador.Trabalho;
+
+        await ObterVelocidadeMinima(controlador, cancellationToken).NoSync();
+        await CalcularIndicadoresSessoesTrabalho(controlador).NoSync();
+        GuardarIndicadores(controlador);
+        await servicoControlador.Repositorio.Salvar(controlador, cancellationToken).NoSync();
+
+        disposable?.Dispose();
+        DisposableContainer disposableContainer = new();
+        disposableContainer.Add(bus.RegisterEventHandler<StatusSensorPosicaoAlterado>(EventoStatusSensorPosicaoAlterado));
+        disposableContainer.Add(bus.RegisterEventHandler<StatusSensorPosicaoPrecisoAlterado>(EventoStatusSensorPosicaoPrecisoAlterado));
+        disposableContainer.Add(bus.RegisterEventHandler<DispositivoControlandoAlterado>(EventoDispositivoControlandoAlterado));
+        disposable = disposableContainer;
+
+        // The first node is the start state.
+        maquinaDeEstados = new StateMachine<ControladorEstado>(
+            StateAguardarComando(),
+            StateAguardarComandoLinha(),
+            StateMarcarLinhaA(),
+            StateMarcarLinhaB(),
+            StateAguardarComandoCurva(),
+            StateMarcarCurvaA(),
+            StateMarcarCurvaB(),
+            StateAguardarComandoCurvaLivre(),
+            StateRecordingCurvaLivre(),
+            StateStopRecordCurvaLivre(),
+            StateAguardarComandoBordadura(),
+            StateIniciarBordadura());
+
+        // Transit and working time count from the start; CalculateIndicadoresTempos decides when
+        // they are shown.
+        tempoPerdidaSinhal.Restart();
+        tempoTransladoStopwatch.Restart();
+        tempoTrabalhandoStopwatch.Restart();
+        controladorInicializado = true;
+
+        timer?.Dispose();
+        timer = new Timer(TimerCallBack, null, PeriodoTimer, PeriodoTimer);
+    }
+
+    public Task Finalizado(Controlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> ctrl, CancellationToken cancellationToken)
+    {
+        if (identidade != null && identidade == ctrl.DispositivoControlando.Identidade)
+            Dispose();
+        return Task.CompletedTask;
+    }
+
+    public Task TrocouStatus(Controlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> ctrl, LocalControlador secao, CancellationToken cancellationToken)
+    {
+        if (identidade != null && identidade == ctrl.DispositivoControlando.Identidade)
+        {
+            controladorRun = ctrl.Status;
+            CalculateIndicadoresTempos(ctrl);
+        }
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Guidance takes its commands through the factory, so a changed controller command changes
+    /// nothing here.
+    /// </summary>
+    public Task TrocouComando(Controlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> ctrl, CancellationToken cancellationToken)
+    {
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Keeps the last position for the recording ticks, saves heading and speed and the time
+    /// indicators, and follows the parallel passes.
+    /// </summary>
+    public async Task TrocouPosicao(Controlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> ctrl, CancellationToken cancellationToken)
+    {
+        var identidadeAtual = identidade;
+        if (identidadeAtual == null || identidadeAtual != ctrl.DispositivoControlando.Identidade)
+            return;
+
+        await ExecutarExclusivo(async () =>
+        {
+            var controlador = await servicoControlador.Repositorio.ObterParaSalvar(identidadeAtual, cancellationToken).NoSync();
+            if (controlador == null)
+                return;
+
+            lastVeiclePosition = controlador.StatusPosicao.Posicao;
+            controladorRun = controlador.Status;
+            controlador.Sensores.Heading = (float)controlador.StatusPosicao.Heading.Value;
+            controlador.Sensores.Velocidade = controlador.StatusPosicao.Velocidade.Value;
+            CalculateIndicadoresTempos(controlador);
+            GuardarIndicadores(controlador);
+            await SeguirLinhasParalelas(controlador, cancellationToken).NoSync();
+            await servicoControlador.Repositorio.Salvar(controlador, cancellationToken).NoSync();
+        }).NoSync();
+    }
+
+    public Task TrocouTrabalhoPorAplicacao(Controlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> ctrl, CancellationToken cancellationToken)
+    {
+        return AdotarTrabalho(ctrl);
+    }
+
+    public Task TrocouTrabalho(Controlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> ctrl, CancellationToken cancellationToken)
+    {
+        return AdotarTrabalho(ctrl);
+    }
+
+    /// <summary>
+    /// A new flag and the last flag are both shown by raising BandeiraCriada at the given position,
+    /// for the tracked device only.
+    /// </summary>
+    public Task<DomainEvent> ComandoVeiculoGuiaCriarBandeiraAlterado(IdentidadeDispositivoControlando identidadeDispositivoControlando, Position2D posicaoBandeira, CancellationToken cancellationToken)
+    {
+        return MostrarBandeira(identidadeDispositivoControlando, posicaoBandeira, cancellationToken);
+    }
+
+    public Task<DomainEvent> ComandoVeiculoGuiaMostrarUltimaBandeiraAlterado(IdentidadeDispositivoControlando identidadeDispositivoControlando, Position2D posicaoBandeira, CancellationToken cancellationToken)
+    {
+        return MostrarBandeira(identidadeDispositivoControlando, posicaoBandeira, cancellationToken);
+    }
+
+    /// <summary>
+    /// The operator's line becomes A, B and the A-B line, with its passes, and is saved as the job's
+    /// A-B line.
+    /// </summary>
+    public async Task<DomainEvent> ComandoVeiculoGuiaCriarLinhaAbAlterado(IdentidadeDispositivoControlando? identidadeDispositivoControlando, GeoPolyLine2D linhaAb, CancellationToken cancellationToken)
+    {
+        if (identidade == null)
+            return AlteracaoRealizada.SemMudancas;
+
+        var controlador = await servicoControlador.Repositorio.Restaurar(identidade, cancellationToken).NoSync();
+        if (controlador == null)
+            return new ControladorDesligado(identidade);
+
+        pontoA = linhaAb[0];
+        pontoB = linhaAb[^1];
+        linhaCriacaoLinhasAb = linhaAb;
+        await eventoDominioControladorVeiculo.MarcarA(identidade, pontoA.Value, cancellationToken).NoSync();
+        await eventoDominioControladorVeiculo.MarcarB(identidade, pontoB.Value, cancellationToken).NoSync();
+        await eventoDominioControladorVeiculo.LinhaAbCriada(identidade, linhaCriacaoLinhasAb, cancellationToken).NoSync();
+        await CriarLinhasParalelas().NoSync();
+        await GuardarListaLinhas().NoSync();
+        await AlterarDadosDoTrabalho(linhaAb, null, cancellationToken).NoSync();
+        return AlteracaoRealizada.Corretamente;
+    }
+
+    /// <summary>
+    /// A given polygon becomes the boundary. Without one, criando starts (or, with pausa, pauses or
+    /// resumes) the recording through the state machine, and criando false closes the recorded
+    /// line.
+    /// </summary>
+    public async Task<DomainEvent> ComandoVeiculoGuiaCriarBordaduraAlterado(IdentidadeDispositivoControlando identidadeDispositivoControlando, bool criando, bool pausa, GeoPolygon2D? bordadura, CancellationToken cancellationToken)
+    {
+        if (identidade == null)
+            return AlteracaoRealizada.SemMudancas;
+
+        var controlador = await servicoControlador.Repositorio.Restaurar(identidade, cancellationToken).NoSync();
+        if (controlador == null)
+            return new ControladorDesligado(identidade);
+
+        bool criada;
+        if (bordadura != null)
+            criada = await CriarBordadura(bordadura, cancellationToken).NoSync();
+        else if (!criando)
+            criada = await ConcluirCriacaoBordaduraAsync().NoSync();
+        else
+        {
+            await ExecutarExclusivo(() => ProcessarComando(pausa ? ComandoMaquinaDeEstadosModelo.PausarGravacao : ComandoMaquinaDeEstadosModelo.IniciarBordadura, controlador, cancellationToken)).NoSync();
+            criada = true;
+        }
+
+        return criada ? AlteracaoRealizada.Corretamente : AlteracaoRealizada.SemMudancas;
+    }
+
+    /// <summary>
+    /// Moves the realignment correction: Esquerda/Direita along X, Frente/Traz along Y by one step,
+    /// Centro by the vehicle's lateral distance to the reference line; then the position sensor is
+    /// reconfigured.
+    /// </summary>
+    public async Task<DomainEvent> ComandoVeiculoRealinharAlterado(IdentidadeDispositivoControlando identidadeDispositivoControlando, DirecaoDeRealinhamentoModelo direcaoDeRealinhamentoModelo, GeoPolyLine2D linhaReferencia, CancellationToken cancellationToken)
+    {
+        if (identidade == null)
+            return AlteracaoRealizada.SemMudancas;
+
+        var controlador = await servicoControlador.Repositorio.Restaurar(identidade, cancellationToken).NoSync();
+        if (controlador == null)
+            return new ControladorDesligado(identidade);
+
+        switch (direcaoDeRealinhamentoModelo)
+        {
+            case DirecaoDeRealinhamentoModelo.Esquerda:
+                correcaoDeRealinhamentoXConta -= PassoRealinhamento;
+                break;
+            case DirecaoDeRealinhamentoModelo.Direita:
+                correcaoDeRealinhamentoXConta += PassoRealinhamento;
+                break;
+            case DirecaoDeRealinhamentoModelo.Frente:
+                correcaoDeRealinhamentoYConta += PassoRealinhamento;
+                break;
+            case DirecaoDeRealinhamentoModelo.Traz:
+                correcaoDeRealinhamentoYConta -= PassoRealinhamento;
+                break;
+            case DirecaoDeRealinhamentoModelo.Centro:
+                correcaoDeRealinhamentoXConta += DistanciaLateral(linhaReferencia, controlador.StatusPosicao.Posicao);
+                break;
+            default:
+                return AlteracaoRealizada.SemMudancas;
+        }
+
+        await MudarCorrecaoDeRealinhamento(cancellationToken).NoSync();
+        return AlteracaoRealizada.Corretamente;
+    }
+
+    /// <summary>
+    /// Hands the command to the state machine at once; Recommencar and Stop are handled by the next
+    /// timer tick.
+    /// </summary>
+    public async Task<DomainEvent> ComandoVeiculoComandoMaquinaDeEstadosAlterado(IdentidadeDispositivoControlando identidadeDispositivoControlando, ComandoMaquinaDeEstadosModelo comandoMaquinaDeEstadosModelo, CancellationToken cancellationToken)
+    {
+        if (identidade == null)
+            return AlteracaoRealizada.SemMudancas;
+
+        var controlador = await servicoControlador.Repositorio.Restaurar(identidade, cancellationToken).NoSync();
+        if (controlador == null)
+            return new ControladorDesligado(identidade);
+
+        await ExecutarExclusivo(() => ProcessarComando(comandoMaquinaDeEstadosModelo, controlador, cancellationToken)).NoSync();
+        return AlteracaoRealizada.Corretamente;
+    }
+
+    public Task<DomainEvent> ComandoVeiculoTrocarBufferAlterado(IdentidadeDispositivoControlando identidadeDispositivoControlando, bool direitaBuffer, CancellationToken cancellationToken)
+    {
+        return MudouContorno(identidadeDispositivoControlando, direitaBuffer, cancellationToken);
+    }
+
+    /// <summary>
+    /// Starts recording a boundary as IniciarBordadura does; the offset is the distance the vehicle
+    /// must leave the start point by before the boundary can close on its own.
+    /// </summary>
+    public async Task<DomainEvent> ComandoVeiculoIniciarBordaduraAlterado(IdentidadeDispositivoControlando identidadeDispositivoControlando, Metre deslocamentoBordadura, CancellationToken cancellationToken)
+    {
+        if (identidade == null)
+            return AlteracaoRealizada.SemMudancas;
+
+        var controlador = await servicoControlador.Repositorio.Restaurar(identidade, cancellationToken).NoSync();
+        if (controlador == null)
+            return new ControladorDesligado(identidade);
+
+        renderConfig = new ConfiguracaoRenderizacao { OffsetBordadura = deslocamentoBordadura.Value };
+        await ExecutarExclusivo(() => ProcessarComando(ComandoMaquinaDeEstadosModelo.IniciarBordadura, controlador, cancellationToken)).NoSync();
+        return AlteracaoRealizada.Corretamente;
+    }
+
+    /// <summary>
+    /// A and B are where the vehicle is when they are marked. The command stays set until the next
+    /// tick's CheckAlarmes consumes it.
+    /// </summary>
+    private async Task ProcessarComando(ComandoMaquinaDeEstadosModelo novoComando, Controlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> controlador, CancellationToken cancellationToken)
+    {
+        if (novoComando is ComandoMaquinaDeEstadosModelo.MarcarA or ComandoMaquinaDeEstadosModelo.GravarCurvaLivre)
+            pontoA = controlador.StatusPosicao.Posicao;
+        else if (novoComando is ComandoMaquinaDeEstadosModelo.MarcarB or ComandoMaquinaDeEstadosModelo.StopGravarCurvaLivre)
+            pontoB = controlador.StatusPosicao.Posicao;
+
+        comando = novoComando;
+        maquinaDeEstados!.Update();
+        await DoLinesOperations(cancellationToken).NoSync();
+    }
+
+    /// <summary>
+    /// One command or tick at a time: both change the state machine, the recording and the passes.
+    /// </summary>
+    private async Task ExecutarExclusivo(Func<Task> acao)
+    {
+        await exclusivo.WaitAsync().NoSync();
+        try
+        {
+            await acao().NoSync();
+        }
+        finally
+        {
+            exclusivo.Release();
+        }
+    }
+
+    private async Task AdotarTrabalho(Controlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> ctrl)
+    {
+        if (identidade == null || identidade != ctrl.DispositivoControlando.Identidade)
+            return;
+
+        trabalhoAtual = ctrl.Trabalho;
+        await ResultadoPlanejamentoRetornado(ctrl).NoSync();
+    }
+
+    private async Task<DomainEvent> MostrarBandeira(IdentidadeDispositivoControlando identidadeDispositivoControlando, Position2D posicaoBandeira, CancellationToken cancellationToken)
+    {
+        if (identidadeDispositivoControlando != identidade)
+            return new ControladorNaoEncontrado(identidadeDispositivoControlando);
+
+        var controlador = await servicoControlador.Repositorio.Restaurar(identidadeDispositivoControlando, cancellationToken).NoSync();
+        if (controlador == null)
+            return new ControladorDesligado(identidadeDispositivoControlando);
+
+        await eventoDominioControladorVeiculo.BandeiraCriada(identidadeDispositivoControlando, posicaoBandeira, cancellationToken).NoSync();
+        return AlteracaoRealizada.Corretamente;
+    }
+
+    /// <summary>
+    /// Builds the passes from linhaCriacaoLinhasAb: the line itself is the zero pass and a batch of
+    /// passes is added on each side, the zero pass selected.
+    /// </summary>
+    private async Task CriarLinhasParalelas()
+    {
+        if (identidade == null)
+            return;
+
+        var controlador = await servicoControlador.Repositorio.Restaurar(identidade, CancellationToken.None).NoSync();
+        if (controlador == null)
+            return;
+
+        linhasParalelas.Clear();
+        zeroLineIndex = 0;
+        linhasGuiaCriadas = true;
+        linhasPatternImportadas = false;
+        currentSelectedLineIndex = await AddLinhasParalelas(controlador, 0, true).NoSync();
+        currentSelectedLineIndex = await AddLinhasParalelas(controlador, currentSelectedLineIndex, false).NoSync();
+        await eventoDominioControladorVeiculo.LinhasGuiaCriadas(identidade, linhasParalelas, currentSelectedLineIndex, zeroLineIndex, false, CancellationToken.None).NoSync();
+    }
+
+    /// <summary>
+    /// Selects the pass nearest the vehicle and stores its signed distance. Passes made from an A-B
+    /// line grow by another batch once the vehicle is on the outermost one; an imported pattern does
+    /// not, since it was not made from linhaCriacaoLinhasAb.
+    /// </summary>
+    private async Task SeguirLinhasParalelas(Controlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> controlador, CancellationToken cancellationToken)
+    {
+        if (identidade == null || linhasParalelas.Count == 0)
+            return;
+
+        var selecao = SelecaoLinhaParalelaAtual(controlador);
+        controlador.Sensores.DistanciaLinha = selecao.Item3;
+
+        if (selecao.Item1 != currentSelectedLineIndex)
+        {
+            currentSelectedLineIndex = selecao.Item1;
+            await eventoDominioControladorVeiculo.LinhaSelecionadaMudada(identidade, currentSelectedLineIndex, zeroLineIndex, linhasParalelas.Count, linhasPatternImportadas, cancellationToken).NoSync();
+        }
+
+        if (!linhasPatternImportadas && (currentSelectedLineIndex == 0 || currentSelectedLineIndex == linhasParalelas.Count - 1))
+        {
+            currentSelectedLineIndex = await AddLinhasParalelas(controlador, currentSelectedLineIndex, currentSelectedLineIndex != 0).NoSync();
+            await eventoDominioControladorVeiculo.LinhasGuiaCriadas(identidade, linhasParalelas, currentSelectedLineIndex, zeroLineIndex, false, cancellationToken).NoSync();
+        }
+    }
+
+    /// <summary>
+    /// Looks again for the pass nearest the vehicle, as a position update does.
+    /// </summary>
+    private async Task SearchForwardLines()
+    {
+        if (identidade == null)
+            return;
+
+        var controlador = await servicoControlador.Repositorio.ObterParaSalvar(identidade, CancellationToken.None).NoSync();
+        if (controlador == null)
+            return;
+
+        await SeguirLinhasParalelas(controlador, CancellationToken.None).NoSync();
+        await servicoControlador.Repositorio.Salvar(controlador, CancellationToken.None).NoSync();
+    }
+
+    /// <summary>
+    /// Copies the indicators into the controller so the host reads them with it.
+    /// </summary>
+    private void GuardarIndicadores(Controlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> controlador)
+    {
+        controlador.Indicador.TempoParado = indicadorTempoParado;
+        controlador.Indicador.TempoTrabalhando = indicadorTempoTrabalhando;
+        controlador.Indicador.TempoTranslado = indicadorTempoTranslado;
+        controlador.Indicador.DistanciaPercorrida = indicadorDistanciaPercorrida;
+        controlador.Indicador.DistanciaAplicada = indicadorDistanciaTrabalhada;
+        controlador.Indicador.AreaTrabalhada = indicadorAreaTrabalhada;
+        controlador.Indicador.VelocidadeMaxima = indicadorVelocidadeMaxima;
+        controlador.Indicador.VelocidadeMedia = indicadorVelocidadeMedia;
+        controlador.Indicador.AreaContorno = indicadorAreaContorno;
+    }
+
+    /// <summary>
+    /// Saves the new parameters, realignment corrections included, in the device record.
+    /// </summary>
+    private Task ComandoAlterarParametroVeiculo(ParametroTipoAplicacaoVeiculo novoParametros, CancellationToken cancellationToken)
+    {
+        return EnviarParametrosAplicacaoAsync(novoParametros, cancellationToken);
+    }
+
+    /// <summary>
+    /// Asks the client to show a macro message; true when it was shown.
+    /// </summary>
+    private Task<bool> EnviarMensagemMacro(MensagemCodigoMacroAplicacaoRecurso codigo)
+    {
+        return bus.Send(new EnviarMensagemMacroAplicacao(identidade!.IdentidadeDispositivo, codigo), CancellationToken.None);
+    }
+
+    private Task<bool> EnviarMensagemVoz(ControladorMensagemTextoFalaModelo mensagem)
+    {
+        return bus.Send(new EnviarMensagemTextoFala(identidade!.IdentidadeDispositivo, mensagem), CancellationToken.None);
+    }
+
+    /// <summary>
+    /// Signed distance in metres from the position to the nearest segment of the line: positive
+    /// when the position is left of the line's direction, that is, when the line lies to its right.
+    /// </summary>
+    private static double DistanciaLateral(GeoPolyLine2D linha, Position2D posicao)
+    {
+        var zona = new UtmZoneRelative(linha[0]);
+        var p = zona.ConvertGeoToUtm(posicao);
+        double menorDistancia = double.MaxValue;
+        double lateral = 0;
+        for (var i = 0; i < linha.Length - 1; i++)
+        {
+            var a = zona.ConvertGeoToUtm(linha[i]);
+            var b = zona.ConvertGeoToUtm(linha[i + 1]);
+            double dx = b.X.Value - a.X.Value, dy = b.Y.Value - a.Y.Value;
+            double px = p.X.Value - a.X.Value, py = p.Y.Value - a.Y.Value;
+            double comprimento2 = dx * dx + dy * dy;
+            // Distance to the segment itself picks the nearest one; the cross product gives the side.
+            double t = comprimento2 == 0 ? 0 : Math.Clamp((px * dx + py * dy) / comprimento2, 0, 1);
+            double distancia = Math.Sqrt(Math.Pow(px - t * dx, 2) + Math.Pow(py - t * dy, 2));
+            if (distancia < menorDistancia && comprimento2 > 0)
+            {
+                menorDistancia = distancia;
+                lateral = (dx * py - dy * px) / Math.Sqrt(comprimento2);
+            }
+        }
+        return lateral;
+    }
+
+    /// <summary>
+    /// The offset the vehicle must leave the boundary's start point by before it can close on its
+    /// own.
+    /// </summary>
+    private sealed class ConfiguracaoRenderizacao
+    {
+        public double OffsetBordadura { get; init; }
+    }
+
+    /// <summary>
+    /// The vehicle controller this service is: guidance, the only one that records without the run
+    /// flag.
+    /// </summary>
+    private static class ServicoControladorVeiculo
+    {
+        public static int Id => (int)IdentidadeTipoControladorVeiculo.VEICULO_GUIA;
     }
 }

@@ -12,7 +12,6 @@ using Solribex.Maquina.Controladores.Modelo.AgregadoControladoresEspecificos;
 using Solribex.Maquina.Controladores.Modelo.AgregadoControladores.Avisos;
 using Solribex.Maquina.Controladores.Modelo.Veiculo.Enum;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens;
-using Solribex.Maquina.Embarcado.Componentes.Mensagens.Mensagens;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados;
 using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Eventos;

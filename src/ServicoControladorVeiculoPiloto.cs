@@ -1,6 +1,5 @@
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Framework.Modelo;
-using Solribex.Framework.Modelo.Util;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.TiposAplicacao;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.Alarmes;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.Indicadores;

@@ -11,6 +11,13 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
         public T CurrentState;
     }
 
+    /// <summary>
+    /// Callbacks return nothing, so a node's handlers can be plain methods taking the state holder.
+    /// </summary>
+    public delegate void OnEntry<T>(State<T> state);
+    public delegate void OnUpdate<T>(State<T> state);
+    public delegate void OnExit<T>(State<T> state);
+
     public class StateNode<T>
     {
         public T StateId { get; }
@@ -18,12 +25,12 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
         public OnUpdate<T> Update { get; }
         public OnExit<T> Exit { get; }
 
-        public StateNode(T state, OnEntry<T> entry, OnUpdate<T> update, OnExit<T> exit)
+        public StateNode(T id, OnEntry<T> onEntry, OnUpdate<T> onUpdate, OnExit<T> onExit)
         {
-            Entry = entry;
-            Update = update;
-            Exit = exit;
-            StateId = state;
+            Entry = onEntry;
+            Update = onUpdate;
+            Exit = onExit;
+            StateId = id;
         }
     }
 

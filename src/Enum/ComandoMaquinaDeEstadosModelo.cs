@@ -19,4 +19,11 @@ public enum ComandoMaquinaDeEstadosModelo
     IniciarCurva,
     IniciarCurvaLivre,
     Cancelar,
+    Recommencar,
+    Stop,
+    Acordo,
+    Desacordo,
+    SearchForwardLines,
+    SelectNextLine,
+    CancelarDistanciamento,
 }
