@@ -605,7 +605,13 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
             return new ControladorDesligado(identidade);
 
         renderConfig = new ConfiguracaoRenderizacao { OffsetBordadura = deslocamentoBordadura.Value };
-        await ExecutarExclusivo(() => ProcessarComando(ComandoMaquinaDeEstadosModelo.IniciarBordadura, controlador, cancellationToken)).NoSync();
+        await ExecutarExclusivo(async () =>
+        {
+            // From the idle state the boundary menu is entered first, as the operator would.
+            if (maquinaDeEstados!.InState(ControladorEstado.AguardarComando))
+                await ProcessarComando(ComandoMaquinaDeEstadosModelo.IniciarMenuBordadura, controlador, cancellationToken).NoSync();
+            await ProcessarComando(ComandoMaquinaDeEstadosModelo.IniciarBordadura, controlador, cancellationToken).NoSync();
+        }).NoSync();
         return AlteracaoRealizada.Corretamente;
     }
 

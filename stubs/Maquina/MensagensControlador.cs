@@ -27,7 +27,11 @@ namespace Solribex.Maquina.Mensagens.ModuloControlador.TiposControlador.Dados
 namespace Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Dados
 {
     public record IdentidadeDispositivoControlando(
-        IdentidadeDispositivo IdentidadeDispositivo, IdentidadeTipoControlador IdentidadeTipoControlador, int ID, string Descricao);
+        IdentidadeDispositivo IdentidadeDispositivo, IdentidadeTipoControlador IdentidadeTipoControlador, int ID, string Descricao)
+    {
+        public sealed override string ToString() =>
+            $"{Descricao} ({IdentidadeDispositivo.Nome}, {IdentidadeTipoControlador.IdentidadeTipoAplicacao.Nome} {IdentidadeTipoControlador.Valor})";
+    }
 
     /// <summary>One named parameter value of a controlling device; null means "not set".</summary>
     public sealed record ValorParametro(string Nome, double? Valor);

@@ -9,15 +9,11 @@ namespace Solribex.Mathematics.Model.Dimensions.Length
     {
         public static Metre Zero => default;
 
-        public static Metre operator +(Metre a, Metre b) => new(a.Value + b.Value);
-        public static Metre operator -(Metre a, Metre b) => new(a.Value - b.Value);
         public static Metre operator -(Metre a) => new(-a.Value);
         public static Metre operator *(Metre a, double k) => new(a.Value * k);
         public static Metre operator *(double k, Metre a) => new(a.Value * k);
         public static bool operator <(Metre a, Metre b) => a.Value < b.Value;
         public static bool operator >(Metre a, Metre b) => a.Value > b.Value;
-        public static bool operator <=(Metre a, Metre b) => a.Value <= b.Value;
-        public static bool operator >=(Metre a, Metre b) => a.Value >= b.Value;
 
         public override string ToString() => Value.ToString(CultureInfo.InvariantCulture) + " m";
     }
@@ -44,8 +40,6 @@ namespace Solribex.Mathematics.Model.Dimensions.PlaneAngle
     {
         /// <summary>C# remainder semantics: the sign follows the dividend.</summary>
         public static ArcDegree operator %(ArcDegree a, double divisor) => new(a.Value % divisor);
-        public static bool operator <(ArcDegree a, ArcDegree b) => a.Value < b.Value;
-        public static bool operator >(ArcDegree a, ArcDegree b) => a.Value > b.Value;
         public static bool operator <=(ArcDegree a, ArcDegree b) => a.Value <= b.Value;
         public static bool operator >=(ArcDegree a, ArcDegree b) => a.Value >= b.Value;
 

@@ -93,8 +93,6 @@ namespace Solribex.Mathematics.Model.Geographic
         public Metre Distance(PositionUtm2D outro) =>
             new(Math.Sqrt(Math.Pow(outro.X.Value - X.Value, 2) + Math.Pow(outro.Y.Value - Y.Value, 2)));
 
-        public static bool operator ==(PositionUtm2D a, PositionUtm2D b) => a.Equals(b);
-        public static bool operator !=(PositionUtm2D a, PositionUtm2D b) => !a.Equals(b);
         public bool Equals(PositionUtm2D outro) => X.Equals(outro.X) && Y.Equals(outro.Y);
         public override bool Equals(object? obj) => obj is PositionUtm2D outro && Equals(outro);
         public override int GetHashCode() => HashCode.Combine(X, Y);
@@ -340,10 +338,13 @@ namespace Solribex.Mathematics.Model.Geographic
             if (normais[0] is null)
                 return new GeoPolyLine2D(linha);
 
+            // A closed line (last point == first, as GeoPolygon2D.GeoPolyLine2D gives) is mitred at its joint too.
+            bool fechada = p.Length > 3 && linha[0] == linha[^1];
             var resultado = new List<Position2D>(p.Length);
             for (int i = 0; i < p.Length; i++)
             {
-                Vector2D antes = (normais[Math.Max(i - 1, 0)] ?? default), depois = (normais[Math.Min(i, normais.Length - 1)] ?? default);
+                bool junta = fechada && (i == 0 || i == p.Length - 1);
+                Vector2D antes = normais[junta ? ^1 : Math.Max(i - 1, 0)]!.Value, depois = normais[junta ? 0 : Math.Min(i, normais.Length - 1)]!.Value;
                 var soma = new Vector2D(antes.X + depois.X, antes.Y + depois.Y);
                 var n = soma.Length < 1e-9 ? antes : soma.Normalize();
                 // Mitre: scale so the offset measured along each adjacent normal is exactly the distance (capped at 4x).
