@@ -538,13 +538,13 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                     // An empty line takes the current position as its first point. The arming flag
                     // is reset so the auto-close check starts over, and the partial boundary is
                     // published right away.
-                    if (linhaCriacaoBordadura.TotalLength == 0 && lastVeiclePosition.HasValue)
+                    if (linhaCriacaoBordadura.Length == 0 && lastVeiclePosition.HasValue)
                     {
                         checkAutoCloseBordadura = false;
                         linhaCriacaoBordadura.AddPoint((Position2D)lastVeiclePosition); // primeiro ponto da bordadura
                         await eventoDominioControladorVeiculo.BordaduraCriada(identidade, linhaCriacaoBordadura, contorno, false, cancellationToken).NoSync(); //Primeira spech da bordadura
                     }
-                    else if (linhaCriacaoBordadura.TotalLength > 0 && lastVeiclePosition.HasValue)
+                    else if (linhaCriacaoBordadura.Length > 0 && lastVeiclePosition.HasValue)
                     {
                         // Auto-close needs all of: a boundary area above 25 square metres, a start
                         // point, the vehicle within 5 metres of that start, and

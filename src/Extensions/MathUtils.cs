@@ -259,11 +259,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo.Extensions
                 if (Math.Abs(linha.DistanceFromPointNormal(points[i].ToDoublePrecision())) < distanciaTolerancia.Value)
                     continue;
 
-                // Removes the points between the anchor's neighbour and the first point off the
-                // line, then that neighbour becomes the new anchor.
+                // Removes the points between the anchor and the last point on the line, which ends
+                // the straight run and becomes the new anchor.
                 int count = i - beginIndex - 2;
 
-                points.RemoveRange(beginIndex + 2, count);
+                points.RemoveRange(beginIndex + 1, count);
                 i -= count;
 
                 beginIndex = i - 1;
