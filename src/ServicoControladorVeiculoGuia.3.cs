@@ -203,10 +203,9 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                 id: ControladorEstado.MarcarCurvaA,
                 onEntry: state =>
                 {
-                    // Recording into the track starts from an empty line when A is marked, so the
-                    // points between A and B are the ones each tick records, and MarcarCurvaB adds
-                    // the last position.
-                    linhaCriacaoLinhasAb = GeoPolyLine2D.Zero;
+                    // Recording into the track starts from A when A is marked, so the curve is A,
+                    // the points each tick records, and the last position MarcarCurvaB adds.
+                    linhaCriacaoLinhasAb = new GeoPolyLine2D(new[] { pontoA!.Value });
                     contPontosGravacao = 0;
                     tipoGravacao = TipoGravacao.LinhaAb;
                     habilitarGravacao = true;
@@ -285,7 +284,8 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                 id: ControladorEstado.RecordCurvaLivre,
                 onEntry: state =>
                 {
-                    linhaCriacaoLinhasAb = GeoPolyLine2D.Zero;
+                    // The free curve is recorded from A, not appended to an earlier line.
+                    linhaCriacaoLinhasAb = new GeoPolyLine2D(new[] { pontoA!.Value });
                     habilitarGravacao = true;
                     // Publishing A here makes the start point show on the work screen. pontoA must
                     // be non-null.

@@ -103,6 +103,12 @@ namespace Solribex.Maquina.Controladores.Modelo.AgregadoControladores
             return Task.CompletedTask;
         }
 
+        /// <summary>The host switches the controller off: it is no longer stored, so reads answer null.</summary>
+        public void Remover(IdentidadeDispositivoControlando identidade)
+        {
+            lock (controladores) controladores.Remove(identidade);
+        }
+
         private Controlador<TMetasSensor, TMetasAlarme, TMetasIndicador, TParametro, TIndicadores, TSensores, TComando>? Copia(
             IdentidadeDispositivoControlando? identidade, CancellationToken cancellationToken)
         {
