@@ -211,8 +211,9 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo.Extensions
         private void DecreaseSize(int size)
         {
             T[] newArray = new T[size];
-            // Keeps the first size slots in logical order from the start index.
-            int values = size - firstElementPosition;
+            // Keeps the first size slots in logical order from the start index: those up to the
+            // end of storage, then the wrapped ones.
+            int values = Math.Min(size, array.Length - firstElementPosition);
             int emptySpaces = size - values;
 
             Array.Copy(array, firstElementPosition, newArray, 0, values);
