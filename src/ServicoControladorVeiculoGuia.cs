@@ -483,19 +483,17 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
     /// </summary>
     public async Task<DomainEvent> ComandoVeiculoGuiaCriarLinhaAbAlterado(IdentidadeDispositivoControlando? identidadeDispositivoControlando, GeoPolyLine2D linhaAb, CancellationToken cancellationToken)
     {
-        if (identidade == null)
-            return AlteracaoRealizada.SemMudancas;
-
-        var controlador = await servicoControlador.Repositorio.Restaurar(identidade, cancellationToken).NoSync();
+        var (controlador, resposta) = await ControladorAcompanhado(cancellationToken).NoSync();
         if (controlador == null)
-            return new ControladorDesligado(identidade);
+            return resposta!;
 
         pontoA = linhaAb[0];
         pontoB = linhaAb[^1];
         linhaCriacaoLinhasAb = linhaAb;
-        await eventoDominioControladorVeiculo.MarcarA(identidade, pontoA.Value, cancellationToken).NoSync();
-        await eventoDominioControladorVeiculo.MarcarB(identidade, pontoB.Value, cancellationToken).NoSync();
-        await eventoDominioControladorVeiculo.LinhaAbCriada(identidade, linhaCriacaoLinhasAb, cancellationToken).NoSync();
+        var identidadeAtual = controlador.DispositivoControlando.Identidade;
+        await eventoDominioControladorVeiculo.MarcarA(identidadeAtual, pontoA.Value, cancellationToken).NoSync();
+        await eventoDominioControladorVeiculo.MarcarB(identidadeAtual, pontoB.Value, cancellationToken).NoSync();
+        await eventoDominioControladorVeiculo.LinhaAbCriada(identidadeAtual, linhaCriacaoLinhasAb, cancellationToken).NoSync();
         await CriarLinhasParalelas().NoSync();
         await GuardarListaLinhas().NoSync();
         await AlterarDadosDoTrabalho(linhaAb, null, cancellationToken).NoSync();
@@ -509,12 +507,9 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
     /// </summary>
     public async Task<DomainEvent> ComandoVeiculoGuiaCriarBordaduraAlterado(IdentidadeDispositivoControlando identidadeDispositivoControlando, bool criando, bool pausa, GeoPolygon2D? bordadura, CancellationToken cancellationToken)
     {
-        if (identidade == null)
-            return AlteracaoRealizada.SemMudancas;
-
-        var controlador = await servicoControlador.Repositorio.Restaurar(identidade, cancellationToken).NoSync();
+        var (controlador, resposta) = await ControladorAcompanhado(cancellationToken).NoSync();
         if (controlador == null)
-            return new ControladorDesligado(identidade);
+            return resposta!;
 
         bool criada;
         if (bordadura != null)
@@ -537,12 +532,9 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
     /// </summary>
     public async Task<DomainEvent> ComandoVeiculoRealinharAlterado(IdentidadeDispositivoControlando identidadeDispositivoControlando, DirecaoDeRealinhamentoModelo direcaoDeRealinhamentoModelo, GeoPolyLine2D linhaReferencia, CancellationToken cancellationToken)
     {
-        if (identidade == null)
-            return AlteracaoRealizada.SemMudancas;
-
-        var controlador = await servicoControlador.Repositorio.Restaurar(identidade, cancellationToken).NoSync();
+        var (controlador, resposta) = await ControladorAcompanhado(cancellationToken).NoSync();
         if (controlador == null)
-            return new ControladorDesligado(identidade);
+            return resposta!;
 
         switch (direcaoDeRealinhamentoModelo)
         {
@@ -575,12 +567,9 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
     /// </summary>
     public async Task<DomainEvent> ComandoVeiculoComandoMaquinaDeEstadosAlterado(IdentidadeDispositivoControlando identidadeDispositivoControlando, ComandoMaquinaDeEstadosModelo comandoMaquinaDeEstadosModelo, CancellationToken cancellationToken)
     {
-        if (identidade == null)
-            return AlteracaoRealizada.SemMudancas;
-
-        var controlador = await servicoControlador.Repositorio.Restaurar(identidade, cancellationToken).NoSync();
+        var (controlador, resposta) = await ControladorAcompanhado(cancellationToken).NoSync();
         if (controlador == null)
-            return new ControladorDesligado(identidade);
+            return resposta!;
 
         await ExecutarExclusivo(() => ProcessarComando(comandoMaquinaDeEstadosModelo, controlador, cancellationToken)).NoSync();
         return AlteracaoRealizada.Corretamente;
@@ -597,12 +586,9 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
     /// </summary>
     public async Task<DomainEvent> ComandoVeiculoIniciarBordaduraAlterado(IdentidadeDispositivoControlando identidadeDispositivoControlando, Metre deslocamentoBordadura, CancellationToken cancellationToken)
     {
-        if (identidade == null)
-            return AlteracaoRealizada.SemMudancas;
-
-        var controlador = await servicoControlador.Repositorio.Restaurar(identidade, cancellationToken).NoSync();
+        var (controlador, resposta) = await ControladorAcompanhado(cancellationToken).NoSync();
         if (controlador == null)
-            return new ControladorDesligado(identidade);
+            return resposta!;
 
         renderConfig = new ConfiguracaoRenderizacao { OffsetBordadura = deslocamentoBordadura.Value };
         await ExecutarExclusivo(async () =>
@@ -613,6 +599,20 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
             await ProcessarComando(ComandoMaquinaDeEstadosModelo.IniciarBordadura, controlador, cancellationToken).NoSync();
         }).NoSync();
         return AlteracaoRealizada.Corretamente;
+    }
+
+    /// <summary>
+    /// The tracked controller, restored to read; without it, the answer the commands give:
+    /// SemMudancas before the service starts, ControladorDesligado when nothing is stored.
+    /// </summary>
+    private async Task<(Controlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo>? Controlador, DomainEvent? Resposta)> ControladorAcompanhado(CancellationToken cancellationToken)
+    {
+        var identidadeAtual = identidade;
+        if (identidadeAtual == null)
+            return (null, AlteracaoRealizada.SemMudancas);
+
+        var controlador = await servicoControlador.Repositorio.Restaurar(identidadeAtual, cancellationToken).NoSync();
+        return controlador == null ? (null, new ControladorDesligado(identidadeAtual)) : (controlador, null);
     }
 
     /// <summary>
