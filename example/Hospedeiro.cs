@@ -122,7 +122,19 @@ public sealed class Hospedeiro : IDisposable
     }
 
     /// <summary>
-    /// The job's planning data now holds these curves; the service is told the job changed.
+    /// The controller is switched on or off, and the service is told.
+    /// </summary>
+    public async Task TrocarStatus(bool ligado)
+    {
+        var controlador = await Controlador();
+        controlador.Status = ligado;
+        await ServicoControlador.Repositorio.Salvar(controlador, CancellationToken.None);
+        await Servico!.TrocouStatus(controlador, new LocalControlador("veiculo"), CancellationToken.None);
+    }
+
+    /// <summary>
+    /// The job's planning data, kept in the job by application, now holds these curves; the
+    /// service is told that job changed.
     /// </summary>
     public async Task AlterarPlanejamento(params GeoPolyLine2D[] curvas)
     {
@@ -131,7 +143,7 @@ public sealed class Hospedeiro : IDisposable
         ModuloPlanejamento.Serializar(informacao).TryGetValue(out var serializada, out _);
         controlador.AlterarInformacaoPlanejamento(serializada!);
         await ServicoControlador.Repositorio.Salvar(controlador, CancellationToken.None);
-        await Servico!.TrocouTrabalho(controlador, CancellationToken.None);
+        await Servico!.TrocouTrabalhoPorAplicacao(controlador, CancellationToken.None);
     }
 
     public async Task Finalizar()

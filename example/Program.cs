@@ -125,6 +125,9 @@ async Task Executar(string[] argumentos)
         case "planejamento":
             await hospedeiro.AlterarPlanejamento(Linha(p[1..]));
             break;
+        case "status":
+            await hospedeiro.TrocarStatus(p[1] switch { "ligado" => true, "desligado" => false, _ => throw new PassoMalformado($"'{p[1]}' não é ligado/desligado") });
+            break;
         case "sensor":
             // sensor <componente> <km/h> [preciso]: a status event from a position sensor.
             var componente = new IdentidadeComponente(p[1]);

@@ -38,7 +38,8 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                     {
                         // On failure the state stays in IniciarBordadura with recording still
                         // enabled. The client is still told the result so it can stop its sensor.
-                        var bordaduraCreated = await CriarBordadura().NoSync();
+                        // Recording already off means the flags command has closed the boundary.
+                        var bordaduraCreated = !habilitarGravacao || await CriarBordadura().NoSync();
                         await eventoDominioControladorVeiculo.BordaduraCriadaNaoCriada(identidade, bordaduraCreated).WithSync();//Sinaliza para parar o sensor do cliente
                         if (bordaduraCreated)
                         {

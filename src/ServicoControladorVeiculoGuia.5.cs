@@ -201,10 +201,12 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
             if (larguraImplemento > 0)
             {
                 //monta linha com X pontos adicionais e no final adiciona metade de largura do implemento
-                var currentLine = linhaCriacaoLinhasAb;
+                // More passes grow from the zero pass, already extended, since another line may be
+                // being recorded into linhaCriacaoLinhasAb meanwhile.
+                var currentLine = linhasParalelas.Count > 0 ? GetLinhaParalelaFromIndex(zeroLineIndex) : linhaCriacaoLinhasAb;
                 // The source line is extended step by step. Only the last step uses
                 // distanciaExtensao, and the earlier steps use the per-point distance.
-                for (var i = 0; i < numberOfExtraPointsPerLine; i++)
+                for (var i = 0; linhasParalelas.Count == 0 && i < numberOfExtraPointsPerLine; i++)
                 {
                     currentLine = GeoUtmConversion.Extend(currentLine, i == numberOfExtraPointsPerLine - 1 ? distanciaExtensao : extensionDistancePerPoint);
                 }

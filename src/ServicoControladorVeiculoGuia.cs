@@ -511,24 +511,32 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
         if (controlador == null)
             return resposta!;
 
-        bool criada;
+        bool criada = true;
         if (bordadura != null)
             criada = await CriarBordadura(bordadura, cancellationToken).NoSync();
-        else if (!criando)
-            criada = await ConcluirCriacaoBordaduraAsync().NoSync();
         else
-        {
-            await ExecutarExclusivo(() => ProcessarComando(pausa ? ComandoMaquinaDeEstadosModelo.PausarGravacao : ComandoMaquinaDeEstadosModelo.IniciarBordadura, controlador, cancellationToken)).NoSync();
-            criada = true;
-        }
+            await ExecutarExclusivo(async () =>
+            {
+                if (!criando)
+                {
+                    criada = await ConcluirCriacaoBordaduraAsync().NoSync();
+                    // Once closed, the machine moves on as after FecharBordadura: back in the boundary menu.
+                    if (criada)
+                        await ProcessarComando(ComandoMaquinaDeEstadosModelo.FecharBordadura, controlador, cancellationToken).NoSync();
+                }
+                else if (pausa)
+                    await ProcessarComando(ComandoMaquinaDeEstadosModelo.PausarGravacao, controlador, cancellationToken).NoSync();
+                else
+                    await IniciarBordaduraPeloMenu(controlador, cancellationToken).NoSync();
+            }).NoSync();
 
         return criada ? AlteracaoRealizada.Corretamente : AlteracaoRealizada.SemMudancas;
     }
 
     /// <summary>
     /// Moves the realignment correction: Esquerda/Direita along X, Frente/Traz along Y by one step,
-    /// Centro by the vehicle's lateral distance to the reference line; then the position sensor is
-    /// reconfigured.
+    /// Centro by the vehicle's lateral distance to the reference line (none without a line of two
+    /// points); then the position sensor is reconfigured.
     /// </summary>
     public async Task<DomainEvent> ComandoVeiculoRealinharAlterado(IdentidadeDispositivoControlando identidadeDispositivoControlando, DirecaoDeRealinhamentoModelo direcaoDeRealinhamentoModelo, GeoPolyLine2D linhaReferencia, CancellationToken cancellationToken)
     {
@@ -550,8 +558,8 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
             case DirecaoDeRealinhamentoModelo.Traz:
                 correcaoDeRealinhamentoYConta -= PassoRealinhamento;
                 break;
-            case DirecaoDeRealinhamentoModelo.Centro:
-                correcaoDeRealinhamentoXConta += DistanciaLateral(linhaReferencia, controlador.StatusPosicao.Posicao);
+            case DirecaoDeRealinhamentoModelo.Centro when linhaReferencia?.Length >= 2:
+                correcaoDeRealinhamentoXConta += DistanciaLateral(linhaReferencia, controlador.StatusPosicao);
                 break;
             default:
                 return AlteracaoRealizada.SemMudancas;
@@ -591,14 +599,16 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
             return resposta!;
 
         renderConfig = new ConfiguracaoRenderizacao { OffsetBordadura = deslocamentoBordadura.Value };
-        await ExecutarExclusivo(async () =>
-        {
-            // From the idle state the boundary menu is entered first, as the operator would.
-            if (maquinaDeEstados!.InState(ControladorEstado.AguardarComando))
-                await ProcessarComando(ComandoMaquinaDeEstadosModelo.IniciarMenuBordadura, controlador, cancellationToken).NoSync();
-            await ProcessarComando(ComandoMaquinaDeEstadosModelo.IniciarBordadura, controlador, cancellationToken).NoSync();
-        }).NoSync();
+        await ExecutarExclusivo(() => IniciarBordaduraPeloMenu(controlador, cancellationToken)).NoSync();
         return AlteracaoRealizada.Corretamente;
+    }
+
+    private async Task IniciarBordaduraPeloMenu(Controlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> controlador, CancellationToken cancellationToken)
+    {
+        // From the idle state the boundary menu is entered first, as the operator would.
+        if (maquinaDeEstados!.InState(ControladorEstado.AguardarComando))
+            await ProcessarComando(ComandoMaquinaDeEstadosModelo.IniciarMenuBordadura, controlador, cancellationToken).NoSync();
+        await ProcessarComando(ComandoMaquinaDeEstadosModelo.IniciarBordadura, controlador, cancellationToken).NoSync();
     }
 
     /// <summary>
@@ -771,15 +781,15 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
     }
 
     /// <summary>
-    /// Signed distance in metres from the position to the nearest segment of the line: positive
-    /// when the position is left of the line's direction, that is, when the line lies to its right.
+    /// Signed distance in metres from the vehicle to the nearest point of the line, along the
+    /// vehicle's own lateral axis: positive when the line lies to the right of its heading.
     /// </summary>
-    private static double DistanciaLateral(GeoPolyLine2D linha, Position2D posicao)
+    private static double DistanciaLateral(GeoPolyLine2D linha, StatusPosicao status)
     {
         var zona = new UtmZoneRelative(linha[0]);
-        var p = zona.ConvertGeoToUtm(posicao);
+        var p = zona.ConvertGeoToUtm(status.Posicao);
         double menorDistancia = double.MaxValue;
-        double lateral = 0;
+        double qx = 0, qy = 0;
         for (var i = 0; i < linha.Length - 1; i++)
         {
             var a = zona.ConvertGeoToUtm(linha[i]);
@@ -787,16 +797,18 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
             double dx = b.X.Value - a.X.Value, dy = b.Y.Value - a.Y.Value;
             double px = p.X.Value - a.X.Value, py = p.Y.Value - a.Y.Value;
             double comprimento2 = dx * dx + dy * dy;
-            // Distance to the segment itself picks the nearest one; the cross product gives the side.
+            // Distance to the segment itself picks the nearest point.
             double t = comprimento2 == 0 ? 0 : Math.Clamp((px * dx + py * dy) / comprimento2, 0, 1);
             double distancia = Math.Sqrt(Math.Pow(px - t * dx, 2) + Math.Pow(py - t * dy, 2));
-            if (distancia < menorDistancia && comprimento2 > 0)
+            if (distancia < menorDistancia)
             {
                 menorDistancia = distancia;
-                lateral = (dx * py - dy * px) / Math.Sqrt(comprimento2);
+                (qx, qy) = (t * dx - px, t * dy - py);
             }
         }
-        return lateral;
+        // The vehicle's right is east turned by its heading (clockwise from north).
+        var rumo = status.Heading.Value * Math.PI / 180;
+        return qx * Math.Cos(rumo) - qy * Math.Sin(rumo);
     }
 
     /// <summary>

@@ -67,8 +67,6 @@ public sealed class Result<TValue, TAviso>
         aviso = Aviso;
         return temValor;
     }
-
-    public override string ToString() => temValor ? $"Sucesso({valor}, {Aviso})" : $"Falha({Aviso})";
 }
 
 /// <summary>Disposes everything added to it, once.</summary>

@@ -30,8 +30,8 @@ namespace Solribex.Maquina.Controladores.Modelo.AgregadoControladores
         IdentidadeDispositivoControlando identidade, TParametro parametros, ComponenteTeorico componenteTeoricoSensorPosicao)
     {
         public IdentidadeDispositivoControlando Identidade { get; } = identidade;
-        public TParametro Parametros { get; set; } = parametros;
-        public ComponenteTeorico ComponenteTeoricoSensorPosicao { get; set; } = componenteTeoricoSensorPosicao;
+        public TParametro Parametros { get; } = parametros;
+        public ComponenteTeorico ComponenteTeoricoSensorPosicao { get; } = componenteTeoricoSensorPosicao;
     }
 
     public sealed record ConfiguracaoDispositivoControlando(ComponenteTeorico ComponenteTeoricoSensorPosicao);
@@ -40,16 +40,10 @@ namespace Solribex.Maquina.Controladores.Modelo.AgregadoControladores
 
     public class Controlador<TMetasSensor, TMetasAlarme, TMetasIndicador, TParametro, TIndicadores, TSensores, TComando>
     {
-        private ConfiguracaoControlador? configuracao;
-
         public required DispositivoDoControlador<TParametro> DispositivoControlando { get; set; }
 
-        /// <summary>The stored configuration; unless set, it names the same position sensor as DispositivoControlando.</summary>
-        public ConfiguracaoControlador Configuracao
-        {
-            get => configuracao ?? new(new(DispositivoControlando.ComponenteTeoricoSensorPosicao));
-            set => configuracao = value;
-        }
+        /// <summary>The stored configuration: it names the same position sensor as DispositivoControlando.</summary>
+        public ConfiguracaoControlador Configuracao => new(new(DispositivoControlando.ComponenteTeoricoSensorPosicao));
 
         public required TSensores Sensores { get; set; }
         public required TIndicadores Indicador { get; set; }
@@ -68,7 +62,6 @@ namespace Solribex.Maquina.Controladores.Modelo.AgregadoControladores
         {
             DispositivoControlando = new(DispositivoControlando.Identidade, Copia(DispositivoControlando.Parametros),
                 DispositivoControlando.ComponenteTeoricoSensorPosicao),
-            configuracao = configuracao,
             Sensores = Copia(Sensores),
             Indicador = Copia(Indicador),
             StatusPosicao = StatusPosicao with { },

@@ -149,7 +149,6 @@ namespace Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.D
         public ParametroTipoAplicacaoVeiculo Parametros { get; set; } = parametros;
 
         public DispositivoControlandoVeiculo Copiar() => new(Identidade, Parametros.Clone());
-        public override string ToString() => $"{Identidade}: {Parametros}";
     }
 }
 

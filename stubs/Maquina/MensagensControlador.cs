@@ -36,10 +36,7 @@ namespace Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.D
     /// <summary>One named parameter value of a controlling device; null means "not set".</summary>
     public sealed record ValorParametro(string Nome, double? Valor);
 
-    public sealed record ColecaoParametros(IReadOnlyList<ValorParametro> ListaParametros)
-    {
-        public override string ToString() => $"[{string.Join(", ", ListaParametros.Select(p => $"{p.Nome}={p.Valor}"))}]";
-    }
+    public sealed record ColecaoParametros(IReadOnlyList<ValorParametro> ListaParametros);
 
     /// <summary>A controlling device as announced to the rest of the machine.</summary>
     public sealed record DispositivoControlando(IdentidadeDispositivoControlando Identidade, ColecaoParametros ColecaoParametros);

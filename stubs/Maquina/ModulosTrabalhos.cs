@@ -40,11 +40,6 @@ public sealed class ModuloTrabalhos : IDisposable
         lock (trabalhos) return trabalhos.GetValueOrDefault(identidade);
     }
 
-    public TrabalhoPorAplicacao? ObterTrabalhoPorAplicacao(IdentidadeTrabalhoPorAplicacao identidade)
-    {
-        lock (trabalhos) return trabalhosPorAplicacao.GetValueOrDefault(identidade);
-    }
-
     /// <summary>Records a finished work session of a job-by-application (kept in the order added).</summary>
     public void AdicionarSessao(IdentidadeTrabalhoPorAplicacao identidade, SessaoDeTrabalho sessao)
     {
@@ -63,7 +58,7 @@ public sealed class ModuloTrabalhos : IDisposable
         lock (trabalhos) todas = [.. sessoes.GetValueOrDefault(consulta.IdentidadeTrabalhoPorAplicacao) ?? []];
         if (consulta.MaisRecentesPrimeiro) Array.Reverse(todas);
         var pagina = todas.Skip(consulta.Pagina * consulta.TamanhoPagina).Take(consulta.TamanhoPagina).ToArray();
-        return Result<PaginaSessoesDeTrabalho, AvisosSessaoDeTrabalho>.Sucesso(new(pagina, todas.Length), AvisosSessaoDeTrabalho.Sucesso);
+        return Result<PaginaSessoesDeTrabalho, AvisosSessaoDeTrabalho>.Sucesso(new(pagina), AvisosSessaoDeTrabalho.Sucesso);
     }
 
     public void Dispose() => registros.Dispose();

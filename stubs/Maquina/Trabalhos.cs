@@ -11,13 +11,12 @@ using Solribex.Mathematics.Model.Geographic;
 
 namespace Solribex.Maquina.Cadastro.DominioCapacidade.Mensagens.ModuloBase.Trabalhos.Dados
 {
-    public enum AvisosTrabalho { Sucesso, NaoEncontrado, InformacaoInvalida }
+    public enum AvisosTrabalho { Sucesso, InformacaoInvalida }
 
     /// <summary>Planning data in stored form.</summary>
     public sealed class InformacaoSerializada(byte[] data)
     {
         public byte[] Data { get; } = data;
-        public override string ToString() => $"InformacaoSerializada({Data.Length} bytes)";
     }
 
     /// <summary>One guidance curve of the plan; hidden curves stay in the saved data.</summary>
@@ -25,7 +24,7 @@ namespace Solribex.Maquina.Cadastro.DominioCapacidade.Mensagens.ModuloBase.Traba
     {
         public string Nome { get; set; } = "";
         public bool IsVisible { get; set; } = true;
-        public GeoPolyLine2D Curva { get; set; } = curva;
+        public GeoPolyLine2D Curva { get; } = curva;
     }
 
     /// <summary>A named set of A-B curves.</summary>
@@ -93,7 +92,7 @@ namespace Solribex.Maquina.Mensagens.ModuloOperacao.SessoesDeTrabalho.Dados
     /// <summary>One period of work recorded for a job-by-application, with the indicators it reached.</summary>
     public sealed record SessaoDeTrabalho(ColecaoValorIndicador ColecaoValorIndicador);
 
-    public sealed record PaginaSessoesDeTrabalho(IReadOnlyList<SessaoDeTrabalho> Itens, int Total);
+    public sealed record PaginaSessoesDeTrabalho(IReadOnlyList<SessaoDeTrabalho> Itens);
 }
 
 namespace Solribex.Maquina.Mensagens.ModuloOperacao.SessoesDeTrabalho

@@ -11,26 +11,18 @@ namespace Solribex.Mathematics.Model.Dimensions.Length
 
         public static Metre operator -(Metre a) => new(-a.Value);
         public static Metre operator *(Metre a, double k) => new(a.Value * k);
-        public static Metre operator *(double k, Metre a) => new(a.Value * k);
         public static bool operator <(Metre a, Metre b) => a.Value < b.Value;
         public static bool operator >(Metre a, Metre b) => a.Value > b.Value;
-
-        public override string ToString() => Value.ToString(CultureInfo.InvariantCulture) + " m";
     }
 
     /// <summary>A length in kilometres.</summary>
     public readonly record struct Kilometre(double Value)
     {
         public Metre ToMetre() => new(Value * 1000.0);
-
-        public override string ToString() => Value.ToString(CultureInfo.InvariantCulture) + " km";
     }
 
     /// <summary>The result of a distance measurement between geographic elements.</summary>
-    public readonly record struct Distancia(Metre Metre)
-    {
-        public override string ToString() => Metre.ToString();
-    }
+    public readonly record struct Distancia(Metre Metre);
 }
 
 namespace Solribex.Mathematics.Model.Dimensions.PlaneAngle
@@ -42,8 +34,6 @@ namespace Solribex.Mathematics.Model.Dimensions.PlaneAngle
         public static ArcDegree operator %(ArcDegree a, double divisor) => new(a.Value % divisor);
         public static bool operator <=(ArcDegree a, ArcDegree b) => a.Value <= b.Value;
         public static bool operator >=(ArcDegree a, ArcDegree b) => a.Value >= b.Value;
-
-        public override string ToString() => Value.ToString(CultureInfo.InvariantCulture) + "°";
     }
 
     /// <summary>A plane angle in radians.</summary>
@@ -73,13 +63,8 @@ namespace Solribex.Mathematics.Model.Dimensions.Area
 
         /// <summary>Converts a value in square metres to the base unit of area, which is the square metre itself.</summary>
         public static double ConverterParaBase(double valor) => valor;
-
-        public override string ToString() => Value.ToString(CultureInfo.InvariantCulture) + " m²";
     }
 
     /// <summary>An area in hectares (10 000 m²).</summary>
-    public readonly record struct Hectare(double Value)
-    {
-        public override string ToString() => Value.ToString(CultureInfo.InvariantCulture) + " ha";
-    }
+    public readonly record struct Hectare(double Value);
 }

@@ -253,7 +253,6 @@ namespace Solribex.Mathematics.Model.Geographic
 
         public IEnumerator<Position2D> GetEnumerator() => pontos.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public override string ToString() => $"GeoPolyLine2D[{string.Join(", ", pontos)}]";
     }
 
     /// <summary>A geographic polygon (ring of vertices, closed implicitly). default == Zero == empty polygon.</summary>
@@ -296,7 +295,6 @@ namespace Solribex.Mathematics.Model.Geographic
         public bool Equals(GeoPolygon2D outro) => Vertices.AsSpan().SequenceEqual(outro.Vertices);
         public override bool Equals(object? obj) => obj is GeoPolygon2D outro && Equals(outro);
         public override int GetHashCode() => Vertices.Aggregate(Vertices.Length, (h, v) => HashCode.Combine(h, v));
-        public override string ToString() => $"GeoPolygon2D[{string.Join(", ", Vertices)}]";
 
         private static Position2D[] Anel(IEnumerable<Position2D> pontos)
         {

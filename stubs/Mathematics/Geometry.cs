@@ -1,6 +1,5 @@
 // Stand-in for Solribex.Mathematics.Model.Geometry (SinglePrecision / DoublePrecision): planar points, edges,
 // lines, polygons and vectors in metres (X = east, Y = north), with single/double precision conversions.
-using System.Globalization;
 
 namespace Solribex.Mathematics.Model.Geometry
 {
@@ -19,8 +18,6 @@ namespace Solribex.Mathematics.Model.Geometry.SinglePrecision
         }
 
         public DoublePrecision.Point2D ToDoublePrecision() => new(X, Y);
-
-        public override string ToString() => string.Create(CultureInfo.InvariantCulture, $"({X}; {Y})");
     }
 
     public readonly record struct Edge2D(Point2D StartPoint, Point2D EndPoint)
@@ -38,8 +35,6 @@ namespace Solribex.Mathematics.Model.Geometry.DoublePrecision
     public readonly record struct Point2D(double X, double Y)
     {
         public SinglePrecision.Point2D ToSinglePrecision() => new((float)X, (float)Y);
-
-        public override string ToString() => string.Create(CultureInfo.InvariantCulture, $"({X}; {Y})");
     }
 
     public readonly record struct Vector2D(double X, double Y)

@@ -12,7 +12,5 @@ namespace Solribex.Mathematics.Model.TimeDate
         public static CoarseSolribexEpochDateTime Now => new((DateTime.UtcNow - Epoca).Ticks / TimeSpan.TicksPerSecond);
 
         public DateTime ToLocalDateTime() => Epoca.AddSeconds(segundos).ToLocalTime();
-
-        public override string ToString() => ToLocalDateTime().ToString("yyyy-MM-dd HH:mm:ss");
     }
 }

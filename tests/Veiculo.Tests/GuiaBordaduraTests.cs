@@ -127,21 +127,30 @@ public class GuiaBordaduraTests
     }
 
     [Fact]
-    public async Task BordaduraSemPoligono_FlagsIniciamPausamEFecham_PelaLinhaGravada()
+    public async Task BordaduraSemPoligono_FlagsIniciamDaEspera_FechamPelaLinhaGravada_EIniciamOutra()
     {
         using var h = await Trajeto.Guia();
-        await h.Comando(IniciarMenuBordadura);
+        // From the idle state the flags start enters the boundary menu first.
         await h.Fabrica.ComandoCriarBordaduraAlterado(h.Identidade!, true, false, null, Nenhum);
         await Hospedeiro.AguardarTimer();
-        await h.Percorrer((0, 40));
+        await h.Percorrer((0, 90), (90, 90), (90, 0), (10, 0));
+        Assert.Same(AlteracaoRealizada.Corretamente, await h.Fabrica.ComandoCriarBordaduraAlterado(h.Identidade!, false, false, null, Nenhum));
+        Assert.Equal(8100, Trabalho(h).Contorno.TotalAreaMeterSq, 0);
+
+        // Closed, the service is back in the boundary menu: the next start clears and records anew.
+        await h.Fabrica.ComandoCriarBordaduraAlterado(h.Identidade!, true, false, null, Nenhum);
+        Assert.Equal(0, UltimoContorno(h).TotalAreaMeterSq);
+        await Hospedeiro.AguardarTimer();
+        await h.Percorrer((10, 40));
         await h.Fabrica.ComandoCriarBordaduraAlterado(h.Identidade!, true, true, null, Nenhum);
-        await h.Percorrer((40, 40));
+        await h.Percorrer((50, 40));
         await h.Fabrica.ComandoCriarBordaduraAlterado(h.Identidade!, true, true, null, Nenhum);
-        await h.Percorrer((40, 0));
+        await h.Percorrer((50, 0));
 
         // 40 m x 40 m traced without the paused corner: below 5000 m², refused.
         Assert.Same(AlteracaoRealizada.SemMudancas, await h.Fabrica.ComandoCriarBordaduraAlterado(h.Identidade!, false, false, null, Nenhum));
-        Assert.Empty(h.Eventos.Todos("BordaduraCriadaNaoCriada"));
+        Assert.Equal(new object?[] { true }, Assert.Single(h.Eventos.Todos("BordaduraCriadaNaoCriada")));
+        Assert.Equal(8100, Trabalho(h).Contorno.TotalAreaMeterSq, 0);
     }
 
     [Fact]

@@ -120,7 +120,7 @@ public class GuiaLinhasTests
     }
 
     [Fact]
-    public async Task Passadas_SeleciondaAMaisProxima_GuardaADistancia_ECrescemNaUltima()
+    public async Task Passadas_SeleciondaAMaisProxima_GuardaADistancia_ECrescemNaUltimaDaLinhaAB()
     {
         using var h = await Trajeto.Guia(largura: 10);
         await h.Fabrica.ComandoCriarLinhaAbAlterado(h.Identidade!, Trajeto.Linha((0, 0), (0, 100)), Nenhum);
@@ -131,10 +131,14 @@ public class GuiaLinhasTests
         Assert.Equal(zero + 1, h.Ultimo("LinhaSelecionadaMudada")[0]);
         Assert.Equal(3, Math.Abs((await h.Controlador()).Sensores.DistanciaLinha!.Value), 1);
 
-        // Driving across the passes to the outermost one on the right adds a batch there.
-        for (var leste = 10; leste <= 10 * (total - zero); leste += 10)
+        // Driving across the passes to the outermost one on the right adds a batch there, parallel
+        // to the A-B line even while a new curve is being recorded.
+        await h.Comando(IniciarCurva);
+        await h.Comando(MarcarA);
+        for (var leste = 10; leste <= 10 * (total - zero) + 20; leste += 10)
             await h.Percorrer((leste, 50));
         Assert.True(((GeoPolyLine2D[])h.Ultimo("LinhasGuiaCriadas")[0]!).Length > total);
+        Assert.Equal(0, (await h.Controlador()).Sensores.DistanciaLinha!.Value, 1);
     }
 
     [Fact]

@@ -35,10 +35,12 @@ public class GuiaRealinhamentoTests
     [InlineData(DirecaoDeRealinhamentoModelo.Frente, 0.4, 1.21)]
     [InlineData(DirecaoDeRealinhamentoModelo.Traz, 0.4, 1.19)]
     [InlineData(DirecaoDeRealinhamentoModelo.Centro, 10.4, 1.2)]
-    public async Task Realinhar_MoveACorrecao_ReconfiguraOSensor_EGuardaNosParametros(DirecaoDeRealinhamentoModelo direcao, double x, double y)
+    [InlineData(DirecaoDeRealinhamentoModelo.Centro, -9.6, 1.2, 180)]
+    public async Task Realinhar_MoveACorrecao_ReconfiguraOSensor_EGuardaNosParametros(DirecaoDeRealinhamentoModelo direcao, double x, double y, double rumo = 0)
     {
         using var h = await Trajeto.Guia();
-        // The reference line runs north 10 m east of the vehicle.
+        await h.Mover(Trajeto.Origem, rumo, 8);
+        // The reference line runs north 10 m east of the vehicle: on its right heading north, on its left heading south.
         var resultado = await h.Fabrica.ComandoRealinharAlterado(h.Identidade!, direcao, Trajeto.Linha((10, -50), (10, 50)), Nenhum);
 
         Assert.Same(AlteracaoRealizada.Corretamente, resultado);
@@ -51,7 +53,7 @@ public class GuiaRealinhamentoTests
     }
 
     [Fact]
-    public async Task Realinhar_SensorSimples_ReconfiguradoComoPreciso_NenhumNaoMuda_SemControladorDesligado()
+    public async Task Realinhar_SensorSimples_ReconfiguradoComoPreciso_NenhumECentroSemLinhaNaoMudam_SemControladorDesligado()
     {
         using var h = await Trajeto.Guia(sensorPreciso: false);
         await h.Fabrica.ComandoRealinharAlterado(h.Identidade!, DirecaoDeRealinhamentoModelo.Direita, GeoPolyLine2D.Zero, Nenhum);
@@ -59,6 +61,7 @@ public class GuiaRealinhamentoTests
         Assert.Equal(0, h.Sensores.UltimaConfiguracao!.Altura.Value);
 
         Assert.Same(AlteracaoRealizada.SemMudancas, await h.Fabrica.ComandoRealinharAlterado(h.Identidade!, DirecaoDeRealinhamentoModelo.Nenhum, GeoPolyLine2D.Zero, Nenhum));
+        Assert.Same(AlteracaoRealizada.SemMudancas, await h.Fabrica.ComandoRealinharAlterado(h.Identidade!, DirecaoDeRealinhamentoModelo.Centro, GeoPolyLine2D.Zero, Nenhum));
         h.ServicoControlador.Repositorio.Remover(h.Identidade!);
         Assert.IsType<ControladorDesligado>(await h.Fabrica.ComandoRealinharAlterado(h.Identidade!, DirecaoDeRealinhamentoModelo.Direita, GeoPolyLine2D.Zero, Nenhum));
     }
@@ -112,7 +115,7 @@ public class GuiaRealinhamentoTests
     }
 
     [Fact]
-    public async Task Indicadores_BaseDasSessoes_ETemposQueCrescem()
+    public async Task Indicadores_BaseDasSessoes_ETemposQueCrescem_TrabalhoSoLigado()
     {
         using var h = new Hospedeiro(_ => { });
         ColecaoValorIndicador Sessao(params (string, float)[] valores) => new([.. valores.Select(v => new ValorIndicador(v.Item1, v.Item2))]);
@@ -135,5 +138,15 @@ public class GuiaRealinhamentoTests
         var parado = (await h.Controlador()).Indicador;
         Assert.True(parado.TempoParado > 120);
         Assert.Equal(andando.TempoTrabalhando, parado.TempoTrabalhando);
+
+        // Switched off, working time stops while moving; back on, it goes on.
+        await h.TrocarStatus(false);
+        await h.Mover(Trajeto.Ponto(0, 30), 0, 8);
+        await h.Mover(Trajeto.Ponto(0, 40), 0, 8);
+        var desligado = (await h.Controlador()).Indicador;
+        Assert.Equal(parado.TempoTrabalhando, desligado.TempoTrabalhando);
+        await h.TrocarStatus(true);
+        await h.Mover(Trajeto.Ponto(0, 50), 0, 8);
+        Assert.True((await h.Controlador()).Indicador.TempoTrabalhando > desligado.TempoTrabalhando);
     }
 }
