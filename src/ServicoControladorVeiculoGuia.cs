@@ -671,9 +671,9 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
         if (identidadeDispositivoControlando != identidade)
             return new ControladorNaoEncontrado(identidadeDispositivoControlando);
 
-        var controlador = await servicoControlador.Repositorio.Restaurar(identidadeDispositivoControlando, cancellationToken).NoSync();
+        var (controlador, resposta) = await ControladorAcompanhado(cancellationToken).NoSync();
         if (controlador == null)
-            return new ControladorDesligado(identidadeDispositivoControlando);
+            return resposta!;
 
         await eventoDominioControladorVeiculo.BandeiraCriada(identidadeDispositivoControlando, posicaoBandeira, cancellationToken).NoSync();
         return AlteracaoRealizada.Corretamente;
