@@ -685,10 +685,7 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
     /// </summary>
     private async Task CriarLinhasParalelas()
     {
-        if (identidade == null)
-            return;
-
-        var controlador = await servicoControlador.Repositorio.Restaurar(identidade, CancellationToken.None).NoSync();
+        var (controlador, _) = await ControladorAcompanhado(CancellationToken.None).NoSync();
         if (controlador == null)
             return;
 
@@ -698,7 +695,7 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
         linhasPatternImportadas = false;
         currentSelectedLineIndex = await AddLinhasParalelas(controlador, 0, true).NoSync();
         currentSelectedLineIndex = await AddLinhasParalelas(controlador, currentSelectedLineIndex, false).NoSync();
-        await eventoDominioControladorVeiculo.LinhasGuiaCriadas(identidade, linhasParalelas, currentSelectedLineIndex, zeroLineIndex, false, CancellationToken.None).NoSync();
+        await eventoDominioControladorVeiculo.LinhasGuiaCriadas(controlador.DispositivoControlando.Identidade, linhasParalelas, currentSelectedLineIndex, zeroLineIndex, false, CancellationToken.None).NoSync();
     }
 
     /// <summary>
