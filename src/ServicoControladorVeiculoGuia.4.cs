@@ -18,6 +18,7 @@ using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosi
 using Solribex.Mathematics.Model.Geographic;
 using Solribex.Mathematics.Model.Dimensions.Length;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.TiposAplicacao;
+using Solribex.Maquina.Cadastro.DominioCapacidade.Mensagens.ModuloBase.Trabalhos.Dados;
 
 namespace Solribex.Maquina.Controladores.Modelo.Veiculo
 {
@@ -122,9 +123,10 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                 // from the current job.
                 var newTrabalho = new Trabalho(trabalhoAtual!.Identidade, trabalhoAtual!.Nome, trabalhoAtual!.IdentidadeTalhao, trabalhoAtual!.InformacaoPlanejamento, trabalhoAtual!.DataCriacao,trabalhoAtual!.DataUltimoAcesso, trabalhoAtual!.Ativo, newContorno ?? trabalhoAtual.Contorno, line ?? trabalhoAtual.LinhaAB);
                 var result = await bus.Send(new AlterarTrabalho(trabalhoAtual.Identidade.IdentidadeDispositivo, newTrabalho), cancellationToken);
-                // The local job is replaced whatever the send returned, so later edits start from
-                // the new line and boundary.
-                trabalhoAtual = newTrabalho;
+                // The local job is replaced only once the change is stored, so later edits start
+                // from the stored line and boundary.
+                if (result == AvisosTrabalho.Sucesso)
+                    trabalhoAtual = newTrabalho;
             }
         }
 

@@ -368,6 +368,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                     }
                     else
                     {
+                        linhaCriacaoLinhasAb = GeoPolyLine2D.Zero;
                         eventoDominioControladorVeiculo.MarcarA(identidade, Position2D.Zero, CancellationToken.None).NoSync();
                         eventoDominioControladorVeiculo.MarcarB(identidade, Position2D.Zero, CancellationToken.None).NoSync();
                         eventoDominioControladorVeiculo.LinhaAbCriada(identidade, linhaCriacaoLinhasAb, CancellationToken.None).NoSync();

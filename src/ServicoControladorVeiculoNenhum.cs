@@ -88,6 +88,9 @@ public class ServicoControladorVeiculoNenhum(
             , IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> ctrl
         , CancellationToken cancellationToken)
     {
+        // Another controller's end leaves the tracked one running.
+        if (identidade != ctrl.DispositivoControlando.Identidade) return;
+
         // Sensors are refreshed from the final position before Dispose clears the identity. Once
         // the identity is null, Controlando would skip the controller.
         await Controlando(ctrl, cancellationToken).NoSync();

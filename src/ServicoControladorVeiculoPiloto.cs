@@ -79,6 +79,10 @@ public class ServicoControladorVeiculoPiloto : ServicoControladorEspecificoVeicu
 
     public async Task Finalizado(Controlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> ctrl, CancellationToken cancellationToken)
     {
+        // Another controller's end leaves the tracked one running.
+        if (identidade != ctrl.DispositivoControlando.Identidade)
+            return;
+
         // Copies heading and speed one last time before Dispose clears the identity. After that,
         // Controlando's identity check rejects every controller.
         await Controlando(ctrl, cancellationToken).NoSync();

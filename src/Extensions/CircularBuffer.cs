@@ -98,10 +98,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo.Extensions
             }
             else
             {
-                // Unlike Add, this keeps the start index fixed and shifts every element left,
-                // costing time linear in the size.
-                Array.Copy(array, 1, array, 0, Length - 1);
-                array[Length - 1] = element;
+                // Unlike Add, this keeps the start index fixed and shifts every element left in
+                // logical order, costing time linear in the size.
+                for (int i = 0; i < Length - 1; i++)
+                    array[(firstElementPosition + i) % Length] = array[(firstElementPosition + i + 1) % Length];
+                array[(firstElementPosition + Length - 1) % Length] = element;
             }
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("CircularBuffer"));
         }
@@ -154,18 +155,16 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo.Extensions
 
         public Collection<T> ToList()
         {
-            // Wraps the raw array in storage order, including unfilled slots.
-            return new Collection<T>(array);
+            // The stored elements in logical order, as ToArray gives them.
+            return new Collection<T>(ToArray());
         }
 
         public T[] ToArray()
         {
             if (array != null)
             {
-                // Array.Resize allocates a new array, so the buffer's own storage is untouched.
-                var arr = array;
-                Array.Resize(ref arr, this.Length);
-                return arr;
+                // A new array in logical order, so the buffer's own storage is untouched.
+                return Enumerable.ToArray(this);
             }
             else
                 return new T[this.Length];

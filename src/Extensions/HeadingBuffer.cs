@@ -13,18 +13,34 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo.Extensions
 
         public float AverageHeading { get; private set; }
 
+        public new ArcDegree this[int index]
+        {
+            get => base[index];
+            set
+            {
+                base[index] = value;
+                AverageHeading = this.CalculateAverageHeading(ToArray());
+            }
+        }
+
         public new void AddToLastPosition(ArcDegree heading)
         {
             base.AddToLastPosition(heading);
-            // The mean is taken over the whole backing array, including unfilled default slots
-            // before the buffer is full.
-            AverageHeading = this.CalculateAverageHeading(array);
+            // The mean is taken over the stored headings only, not the unfilled slots before the
+            // buffer is full.
+            AverageHeading = this.CalculateAverageHeading(ToArray());
         }
 
         public new void Add(ArcDegree heading)
         {
             base.Add(heading);
-            AverageHeading = this.CalculateAverageHeading(array);
+            AverageHeading = this.CalculateAverageHeading(ToArray());
+        }
+
+        public new void Resize(int size)
+        {
+            base.Resize(size);
+            AverageHeading = this.CalculateAverageHeading(ToArray());
         }
 
         public new void Clear()

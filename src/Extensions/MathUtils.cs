@@ -216,11 +216,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo.Extensions
                 beginIndex = i;
             }
 
-            // Trailing points all within tolerance of the last anchor are removed, so the last
-            // original point may be lost.
-            if (beginIndex < points.Count - 1)
+            // Trailing points all within tolerance of the last anchor are removed, but the last
+            // original point is kept so the line still ends where it did.
+            if (beginIndex < points.Count - 2)
             {
-                points.RemoveRange(beginIndex + 1, points.Count - beginIndex - 1);
+                points.RemoveRange(beginIndex + 1, points.Count - beginIndex - 2);
             }
 
             //Remove pontos cuja mudança de direção passa do delta de angulo.

@@ -105,7 +105,7 @@ public class FabricaNenhumPilotoTests
     [Theory]
     [InlineData(0)]
     [InlineData(2)]
-    public async Task Inicializado_IgnoraControladorDeOutroTipo(int tipo)
+    public async Task Inicializado_IgnoraControladorDeOutroTipo_EFinalizadoDeOutroDispositivo(int tipo)
     {
         using var h = new Hospedeiro(_ => { });
         await h.IniciarDispositivo(tipo);
@@ -117,6 +117,14 @@ public class FabricaNenhumPilotoTests
         await h.ServicoControlador.Repositorio.Salvar(ctrl, N);
         await outro.TrocouPosicao(ctrl, N);
         Assert.Null((await h.Controlador()).Sensores.Heading);
+
+        // Another device's controller ending leaves this one tracked.
+        var doOutroDispositivo = await h.Controlador();
+        doOutroDispositivo.DispositivoControlando = new(h.Identidade! with { IdentidadeDispositivo = new("outro") },
+            doOutroDispositivo.DispositivoControlando.Parametros, doOutroDispositivo.DispositivoControlando.ComponenteTeoricoSensorPosicao);
+        await h.Servico!.Finalizado(doOutroDispositivo, N);
+        await h.Mover(Ponto, 45, 5);
+        Assert.Equal(45f, (await h.Controlador()).Sensores.Heading);
     }
 
     [Theory]

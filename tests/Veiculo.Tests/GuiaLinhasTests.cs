@@ -110,8 +110,10 @@ public class GuiaLinhasTests
         Assert.Equal((20, 60), curva[^1]);
         Assert.DoesNotContain((20.0, 20.0), curva);
 
+        // A new recording starts from its own A, not from the previous curve.
         await h.Comando(GravarCurvaLivre);
         await h.Percorrer((20, 80));
+        Assert.Equal((20, 60), Trajeto.Metros(((GeoPolyLine2D)h.Ultimo("LinhaAbCriada")[0]!)[0]));
         await h.Comando(Cancelar);
         var depoisDeCancelar = h.Eventos.Todos("LinhaAbCriada").Count();
         await h.Percorrer((20, 100));

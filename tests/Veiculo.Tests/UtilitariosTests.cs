@@ -33,6 +33,7 @@ public class UtilitariosTests
 
         Assert.Equal([3, 4, 5], buffer);
         Assert.Equal([3, 4, 5], new[] { buffer[0], buffer[1], buffer[2] });
+        Assert.Equal([3, 4, 5], buffer.ToArray());
     }
 
     // Depois do Resize, um Add mostra a capacidade nova: com 5 cabe o 6; com 2 ficam 3,4 e o 6
@@ -53,12 +54,15 @@ public class UtilitariosTests
     }
 
     [Fact]
-    public void HeadingBuffer_MediaDe350E10_EZero()
+    public void HeadingBuffer_MediaDe350E10_EZero_SoDosRumosGuardados()
     {
         var buffer = new HeadingBuffer(2);
+        buffer.Add(new ArcDegree(90));
+        // The second, still empty slot does not count as north.
+        Assert.Equal(90, buffer.AverageHeading, 3);
+
         buffer.Add(new ArcDegree(350));
         buffer.Add(new ArcDegree(10));
-
         float media = buffer.AverageHeading;
         Assert.True(Math.Min(media, 360 - media) < 1e-3, $"média {media}");
     }
@@ -123,6 +127,8 @@ public class UtilitariosTests
     [Theory]
     // Ponto a menos da tolerância do último mantido sai.
     [InlineData("0,0 0,10 0,11 10,10 10,20", 2, "0,0 0,10 10,10 10,20")]
+    // O último ponto fica, mesmo a menos da tolerância do último mantido.
+    [InlineData("0,0 0,10 10,10 10,20 10,21", 2, "0,0 0,10 10,10 10,21")]
     // Pontos da reta saem, mas o canto onde a reta acaba fica.
     [InlineData("0,0 0,20 0,40 0,60 20,60 40,60 60,60", 0.5, "0,0 0,60 60,60")]
     // Com 3 pontos ou menos a linha volta igual, mesmo com um ponto próximo.
