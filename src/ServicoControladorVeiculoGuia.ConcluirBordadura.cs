@@ -27,11 +27,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
 
 			GeoPolygon2D contorno = bordadura ?? new GeoPolygon2D(linhaCriacaoBordadura);
 			Polygon2D contornoUtm = GeoPolygon2DToPolygon2DUtm(contorno);
-			double areaMinima = contornoUtm.Area();
+			double area = contornoUtm.Area();
 
 			// Area is in square metres because it is computed on the UTM projection, not on
 			// geographic coordinates.
-			bool criacaoBordaduraConcluida = areaMinima > 5000 && identidade != null;
+			bool criacaoBordaduraConcluida = area > 5000 && identidade != null;
 
 			if (criacaoBordaduraConcluida)
 			{

@@ -216,7 +216,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                 },
                 // Waits for B more than 10 m from A (then MarcarCurvaB builds the curve), restarts
                 // the curve on MarcarA and stops recording on Cancelar.
-                onUpdate: MarcarLinhaB,
+                onUpdate: MarcarCurvaB,
                 onExit: _ =>
                 {
                 }
@@ -383,7 +383,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                 },
                 // Waits for B more than 10 m from A (then MarcarLinhaB builds the line); Cancelar
                 // clears and returns to waiting.
-                onUpdate: MarcarCurvaB,
+                onUpdate: MarcarLinhaB,
                 onExit: _ =>
                 {
                 }
@@ -587,14 +587,13 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                             //Se Index for mp do index de simplificação(10) RAJADA ponto para que o mapa não pare ...
                             if (shouldMarkWithIndex && identidadeFull?.AlgPontos != null)
                             {
-                                (var point, var index, var reference) = await identidadeFull.IndexPointCreation().NoSync();
+                                (var point, _, _) = await identidadeFull.IndexPointCreation().NoSync();
                                 // A Zero point from IndexPointCreation means no point was
                                 // produced, so the contorno preview is left unchanged.
                                 if (point != Position2D.Zero)
                                 {
-                                    var method = Configurations.GetParametrosCalculoAplicacao(identidadeFull?.AlgPontos);
-                                    (var initLonLat, var initDelta, var initSize) = method.FilterRastroModefied();
-                                    contorno = new GeoPolygon2D(new[] { point }, method.FilterRastroModefied().Convert(), limitBuffer: 0.8);
+                                    var parametros = Configurations.GetParametrosCalculoAplicacao(identidadeFull?.AlgPontos);
+                                    contorno = new GeoPolygon2D(new[] { point }, parametros.FilterRastroModefied().Convert(), limitBuffer: 0.8);
                                 }
                             }
                             // The second argument is passed through to AddPoint; what it does

@@ -354,16 +354,16 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
             {
                 // The point index restarts at zero for each line. Together with indexLinha, each
                 // stored point maps back to one exact position in linhasParalelas.
-                var promenor = 0;
+                var indexPonto = 0;
                 foreach (var posicao in linha)
                 {
                     // The loop variable cannot be passed by ref, so it is copied into a local
                     // first.
-                    var denseMatrix = posicao;
+                    var ponto = posicao;
                     // Each point is stored with the pair (line index, point index within line).
                     // For example, the third point of the second line is stored as (1, 2).
-                    linhasParalelasIndexesKdTree.AddPoint(ref denseMatrix, new(indexLinha, promenor));
-                    promenor++;
+                    linhasParalelasIndexesKdTree.AddPoint(ref ponto, new(indexLinha, indexPonto));
+                    indexPonto++;
                 }
                 indexLinha++;
             }

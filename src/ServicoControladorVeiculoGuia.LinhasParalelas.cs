@@ -52,13 +52,13 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
             // The tree is queried for all its entries, not only the nearest one, so the entry for
             // the selected pass is always among the results. Item1 is the pass index and Item2 is
             // the vertex index nearest the position.
-            var proximasLinhas = linhasParalelasIndexesKdTree.NearestNeighbours(controlador.StatusPosicao.Posicao.Value, linhasParalelasIndexesKdTree.Size)
+            var linhaAtual = linhasParalelasIndexesKdTree.NearestNeighbours(controlador.StatusPosicao.Posicao.Value, linhasParalelasIndexesKdTree.Size)
                 .Select(x => x.Value)
                 .First(y => y.Item1 == currentLinhaSelecionada);
             var linhasArray = linhasParalelas.ToArray();
 
-            distances.Add(new Tuple<int, int, float>(proximasLinhas.Item1, proximasLinhas.Item2,
-                FindShortestDistance(proximasLinhas.Item2, linhasArray[proximasLinhas.Item1], controlador.StatusPosicao.Posicao)));
+            distances.Add(new Tuple<int, int, float>(linhaAtual.Item1, linhaAtual.Item2,
+                FindShortestDistance(linhaAtual.Item2, linhasArray[linhaAtual.Item1], controlador.StatusPosicao.Posicao)));
 
             if (currentLinhaSelecionada > 0)
             {
@@ -262,7 +262,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
         }
         #endregion Methods
 
-        #region Estados do Guia Paralela: Marcar AB Reto
+        #region Estados do Guia Paralela: Marcar AB Curva
 
         /// <summary>
         /// Entering this state clears the previous AB line and its passes, publishes B as zero and
@@ -283,7 +283,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
             tipoGravacao = TipoGravacao.Curva;
         }
 
-        private void MarcarLinhaB(State<ControladorEstado> state)
+        private void MarcarCurvaB(State<ControladorEstado> state)
         {
             if (comando == ComandoMaquinaDeEstadosModelo.MarcarB)
             {
@@ -326,7 +326,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
             }
         }
 
-        #endregion Estados do Guia Paralela: Marcar AB Reto
+        #endregion Estados do Guia Paralela: Marcar AB Curva
 
         #region Estados do Guia Paralela: Gravar Curva Livre
 
@@ -401,7 +401,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
         #endregion Estados do Guia Paralela: Gravar Curva Livre
 
 
-        #region Estados do Guia Paralela: Marcar AB Curva
+        #region Estados do Guia Paralela: Marcar AB Reto
 
 
 
@@ -420,11 +420,11 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
             eventoDominioControladorVeiculo.MarcarA(identidade, pontoA.Value, CancellationToken.None).NoSync();
         }
 
-        private void MarcarCurvaB(State<ControladorEstado> state)
+        private void MarcarLinhaB(State<ControladorEstado> state)
         {
             if (comando == ComandoMaquinaDeEstadosModelo.MarcarB)
             {
-                // As with the straight line, B must lie more than 10 metres from A before the
+                // As with the curve, B must lie more than 10 metres from A before the
                 // state advances.
                 var deltaPoint = pontoA.Value.RhumbDistanceTo(pontoB.Value).Metre;
                 if (deltaPoint.Value > 10)
@@ -455,6 +455,6 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
             }
         }
 
-        #endregion Estados do Guia Paralela: Marcar AB Curva
+        #endregion Estados do Guia Paralela: Marcar AB Reto
     }
 }
