@@ -552,18 +552,13 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                         // checkAutoCloseBordadura already armed. The arming flag keeps the
                         // boundary from closing at once while the vehicle is still next to its
                         // first point.
-                        bool checkCloseBordadura = contorno != null && contorno.TotalAreaMeterSq > Area.SquareMetre.ConverterParaBase(25) && linhaCriacaoBordadura.StartPosition != null && ((Position2D)linhaCriacaoBordadura.StartPosition).SingletonCentralMathematics().DistanceTo((Position2D)lastVeiclePosition!.Value.SingletonCentralMathematics()) <= 5 && checkAutoCloseBordadura; // tolerancia de 5 metros
+                        bool checkCloseBordadura = contorno != null && contorno.TotalAreaMeterSq > Area.SquareMetre.ConverterParaBase(25) && linhaCriacaoBordadura.StartPosition != null && ((Position2D)linhaCriacaoBordadura.StartPosition).SingletonCentralMathematics().DistanceTo(lastVeiclePosition!.Value.SingletonCentralMathematics()) <= 5 && checkAutoCloseBordadura; // tolerancia de 5 metros
                         
                         // checkAutoCloseBordadura is recomputed on each tick while not closing. It
                         // becomes true only once the vehicle is at least OffsetBordadura from the
                         // start point, or 0.1 when no render config exists. It drops back to false
                         // if the vehicle comes within that distance again.
-                        if (checkCloseBordadura == false && checkAutoCloseBordadura == false)
-                        {
-                            var toleranceEnterCloseBordadura = renderConfig?.OffsetBordadura ?? 0.1;
-                            checkAutoCloseBordadura = linhaCriacaoBordadura.StartPosition != null && (((Position2D)linhaCriacaoBordadura.StartPosition).SingletonCentralMathematics() - lastVeiclePosition!.Value.SingletonCentralMathematics()).DistanceBase >= toleranceEnterCloseBordadura;
-                        }
-                        if (checkCloseBordadura == false && checkAutoCloseBordadura)
+                        if (checkCloseBordadura == false)
                         {
                             var toleranceEnterCloseBordadura = renderConfig?.OffsetBordadura ?? 0.1;
                             checkAutoCloseBordadura = linhaCriacaoBordadura.StartPosition != null && (((Position2D)linhaCriacaoBordadura.StartPosition).SingletonCentralMathematics() - lastVeiclePosition!.Value.SingletonCentralMathematics()).DistanceBase >= toleranceEnterCloseBordadura;

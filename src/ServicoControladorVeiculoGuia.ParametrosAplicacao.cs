@@ -38,7 +38,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                     // This replaces the whole parameter set rather than merging it, and only the
                     // local copy changes until Alterar saves it.
                     dispositivoControlando.Parametros = param;
-                    var avisoAlterarDispositivo = await RepositorioDispositivoControlandoVeiculo.Alterar(this.bus, identidade.IdentidadeDispositivo, dispositivoControlando, cancellationToken).WithSync();
+                    await RepositorioDispositivoControlandoVeiculo.Alterar(this.bus, identidade.IdentidadeDispositivo, dispositivoControlando, cancellationToken).WithSync();
                 }
             }
         }

@@ -342,10 +342,8 @@ public class ServicoControladorVeiculoNenhum(
         IdentidadeDispositivoControlando identidadeDispositivoControlando
         , ComandoMaquinaDeEstadosModelo comandoMaquinaDeEstadosModelo, CancellationToken cancellationToken)
     {
-        // Both branches yield SemMudancas. The repository is not consulted.
-        return identidade == identidadeDispositivoControlando
-            ? Task.FromResult((DomainEvent)AlteracaoRealizada.SemMudancas)
-            : Task.FromResult((DomainEvent)AlteracaoRealizada.SemMudancas);
+        // The repository is not consulted.
+        return Task.FromResult((DomainEvent)AlteracaoRealizada.SemMudancas);
     }
 
     public async Task<DomainEvent> ComandoVeiculoTrocarBufferAlterado(

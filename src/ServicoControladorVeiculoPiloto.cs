@@ -220,15 +220,11 @@ public class ServicoControladorVeiculoPiloto : ServicoControladorEspecificoVeicu
     }
 
     /// <summary>
-    /// Both branches return SemMudancas, and no repository lookup is made, so ControladorDesligado
-    /// is never reported here.
+    /// Returns SemMudancas, and no repository lookup is made, so ControladorDesligado is never
+    /// reported here.
     /// </summary>
     public Task<DomainEvent> ComandoVeiculoComandoMaquinaDeEstadosAlterado(IdentidadeDispositivoControlando identidadeDispositivoControlando, ComandoMaquinaDeEstadosModelo comandoMaquinaDeEstadosModelo, CancellationToken cancellationToken)
     {
-
-        if (identidade == null)
-            return Task.FromResult<DomainEvent>(AlteracaoRealizada.SemMudancas);
-
         return Task.FromResult<DomainEvent>(AlteracaoRealizada.SemMudancas);
     }
 

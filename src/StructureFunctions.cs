@@ -62,8 +62,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
         /// </summary>
         public bool InState(T queryState)
         {
-            T state = this.state.CurrentState;
-            return Comparer<T>.Default.Compare(state, queryState) == 0;
+            return Comparer<T>.Default.Compare(state.CurrentState, queryState) == 0;
         }
 
         public void Update()

@@ -256,7 +256,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo.Extensions
                 var linha = new Line2D(points[beginIndex].ToDoublePrecision(), points[beginIndex + 1].ToDoublePrecision());
                 var distancia = linha.DistanceFromPointNormal(points[i].ToDoublePrecision());
 
-                if (Math.Abs(linha.DistanceFromPointNormal(points[i].ToDoublePrecision())) < distanciaTolerancia.Value)
+                if (Math.Abs(distancia) < distanciaTolerancia.Value)
                     continue;
 
                 // Removes the points between the anchor and the last point on the line, which ends
@@ -275,9 +275,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo.Extensions
             }
 
             // Projected points are converted back with the same zone used for projecting.
-            var arrayZeroed = new GeoPolyLine2D(points.Select(x => zone.ConvertUtmToGeo(new PositionUtm2D(new Metre(x.X), new Metre(x.Y)))).ToArray());
-
-            return arrayZeroed;
+            return new GeoPolyLine2D(points.Select(x => zone.ConvertUtmToGeo(new PositionUtm2D(new Metre(x.X), new Metre(x.Y)))).ToArray());
         }
 
         /// <summary>
@@ -360,7 +358,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo.Extensions
 
             // Perpendicular distance from the point to the infinite line through both ends; equal
             // ends make the divisor zero.
-            return (float)Math.Abs((y1 - y0) * x - (x1 - x0) * y + x1 * y0 - y1 * x0) / (float)Math.Sqrt(Math.Pow(y1 - y0, 2) + Math.Pow(x1 - x0, 2));
+            return Math.Abs((y1 - y0) * x - (x1 - x0) * y + x1 * y0 - y1 * x0) / (float)Math.Sqrt(Math.Pow(y1 - y0, 2) + Math.Pow(x1 - x0, 2));
         }
     }
 }
