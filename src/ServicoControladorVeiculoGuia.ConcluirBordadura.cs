@@ -51,8 +51,8 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
 
 				await AlterarDadosDoTrabalho(null, this.contorno, CancellationToken.None).NoSync();
 
-				// Square metres to hectares: 52,000 m² / 10,000 = 5.2 ha.
-				indicadorAreaContorno = (float)(contornoUtm.Area() / 10000);
+				// Square metres to hectares: 52,000 m² give 5.2 ha.
+				indicadorAreaContorno = (float)new Area.SquareMetre(area).ToHectare().Value;
 				// Cleared only after success, so a rejected attempt keeps the traced line.
 				linhaCriacaoBordadura = GeoPolyLine2D.Zero;
 			}

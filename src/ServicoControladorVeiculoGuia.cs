@@ -804,7 +804,7 @@ public partial class ServicoControladorVeiculoGuia : ServicoControladorEspecific
             }
         }
         // The vehicle's right is east turned by its heading (clockwise from north).
-        var rumo = status.Heading.Value * Math.PI / 180;
+        var rumo = Conversion.ToRadian(status.Heading).Value;
         return qx * Math.Cos(rumo) - qy * Math.Sin(rumo);
     }
 
