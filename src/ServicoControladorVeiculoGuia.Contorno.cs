@@ -37,7 +37,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                 // The outline is shifted sideways by half the implement width, to the right when
                 // direitaBuffer is true and to the left otherwise; a 12 m implement moves it by 6
                 // m.
-                var linha = Solribex.Mathematics.Model.Geographic.GeoUtmConversion.TranslateX(contorno.GeoPolyLine2D, direitaBuffer ? new Metre(larguraImplemento / 2) : new Metre(-larguraImplemento / 2));
+                var linha = GeoUtmConversion.TranslateX(contorno.GeoPolyLine2D, direitaBuffer ? new Metre(larguraImplemento / 2) : new Metre(-larguraImplemento / 2));
                 linha = linha.SimplifySeba(distanciaSimplifyMeter, deltaAngulo);
                 this.contorno = new GeoPolygon2D(ref linha);
                 // The new outline is stored in the work data before the area is saved, so if the

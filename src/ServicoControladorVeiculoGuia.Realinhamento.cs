@@ -14,7 +14,9 @@ using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando;
 using Solribex.Maquina.Mensagens.ModuloCapacidade.Trabalhos.Dados;
 using Solribex.Maquina.Mensagens.ModuloCapacidade.Trabalhos;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao;
+using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao.Dados;
 using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso;
+using Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso.Dados;
 using Solribex.Mathematics.Model.Geographic;
 using Solribex.Mathematics.Model.Dimensions.Length;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.TiposAplicacao;
@@ -46,16 +48,16 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
             
             if (ctrl.Configuracao.DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente != null)
             {
-                var consulta = await bus.Send(new Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso.ObterSensorPosicaoPreciso(ctrl.DispositivoControlando.Identidade.IdentidadeDispositivo, ctrl.Configuracao.DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken);
+                var consulta = await bus.Send(new ObterSensorPosicaoPreciso(ctrl.DispositivoControlando.Identidade.IdentidadeDispositivo, ctrl.Configuracao.DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken);
 
                 // The precise sensor is tried first; if that query fails or its notice is anything
                 // but success, the same component is read as a plain position sensor instead.
-                if (consulta.TryGetValue(out var sensorPosicaoPreciso, out var aviso) && aviso == Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso.Dados.AvisosSensorPosicaoPreciso.Sucesso)
+                if (consulta.TryGetValue(out var sensorPosicaoPreciso, out var aviso) && aviso == AvisosSensorPosicaoPreciso.Sucesso)
                 {
 
                     // Only the offset changes; every other setting is copied from the sensor's
                     // current configuration so the reconfiguration does not reset them.
-                    var aviso2 = await bus.Send(new Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso.ConfigurarSensorPosicaoPreciso(ctrl.DispositivoControlando.Identidade.IdentidadeDispositivo, ctrl.DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, new Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso.Dados.ConfiguracaoSensorPosicaoPreciso(
+                    var aviso2 = await bus.Send(new ConfigurarSensorPosicaoPreciso(ctrl.DispositivoControlando.Identidade.IdentidadeDispositivo, ctrl.DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, new ConfiguracaoSensorPosicaoPreciso(
                         sensorPosicaoPreciso.Configuracao.Tipo,
                         sensorPosicaoPreciso.Configuracao.Frequencia,
                         deslocamento,
@@ -67,7 +69,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                     // The corrections are stored only after the sensor accepts the new
                     // configuration, so the saved parameters never run ahead of what the sensor
                     // applies.
-                    if (aviso2 == Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso.Dados.AvisosSensorPosicaoPreciso.Sucesso)
+                    if (aviso2 == AvisosSensorPosicaoPreciso.Sucesso)
                     {
                         // A clone is changed so the current parameters stay as they are until the
                         // change command runs.
@@ -81,12 +83,12 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
                 {
                     // Fallback for a component that answers as a plain position sensor; it is
                     // still reconfigured through the precise sensor message.
-                    var consulta2 = await bus.Send(new Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao.ObterSensorPosicao(ctrl.DispositivoControlando.Identidade.IdentidadeDispositivo, ctrl.Configuracao.DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken);
+                    var consulta2 = await bus.Send(new ObterSensorPosicao(ctrl.DispositivoControlando.Identidade.IdentidadeDispositivo, ctrl.Configuracao.DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, true, true), cancellationToken);
 
-                    if (consulta2.TryGetValue(out var sensorPosicao, out var avisoSensorPosicao) && avisoSensorPosicao == Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicao.Dados.AvisosSensorPosicao.Sucesso)
+                    if (consulta2.TryGetValue(out var sensorPosicao, out var avisoSensorPosicao) && avisoSensorPosicao == AvisosSensorPosicao.Sucesso)
                     {
 
-                        var aviso2 = await bus.Send(new Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso.ConfigurarSensorPosicaoPreciso(ctrl.DispositivoControlando.Identidade.IdentidadeDispositivo, ctrl.DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, new Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso.Dados.ConfiguracaoSensorPosicaoPreciso(
+                        var aviso2 = await bus.Send(new ConfigurarSensorPosicaoPreciso(ctrl.DispositivoControlando.Identidade.IdentidadeDispositivo, ctrl.DispositivoControlando.ComponenteTeoricoSensorPosicao.IdentidadeComponente, new ConfiguracaoSensorPosicaoPreciso(
                             sensorPosicao.Configuracao.Tipo,
                             sensorPosicao.Configuracao.Frequencia,
                             deslocamento,
@@ -97,7 +99,7 @@ namespace Solribex.Maquina.Controladores.Modelo.Veiculo
 
                         // Same rule as the precise path: persist the corrections only on a
                         // successful reconfiguration.
-                        if (aviso2 == Solribex.Maquina.Embarcado.Componentes.Mensagens.ModuloBasico.SensoresPosicaoPreciso.Dados.AvisosSensorPosicaoPreciso.Sucesso)
+                        if (aviso2 == AvisosSensorPosicaoPreciso.Sucesso)
                         {
                             var novoParametros = parametrosAtuaisVeiculoGuia.Clone();
                             novoParametros.CorrecaoDeRealinhamentoX = correcaoDeRealinhamentoXConta;

@@ -1,5 +1,6 @@
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Framework.Modelo;
+using Solribex.Mathematics.Model.Dimensions.Length;
 using Solribex.Mathematics.Model.Geographic;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.ComponentesTeorico;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.TiposAplicacao;
@@ -364,7 +365,7 @@ public class ServicoControladorVeiculoNenhum(
     /// </summary>
     public async Task<DomainEvent> ComandoVeiculoIniciarBordaduraAlterado(
         IdentidadeDispositivoControlando identidadeDispositivoControlando
-        , Solribex.Mathematics.Model.Dimensions.Length.Metre deslocamento
+        , Metre deslocamento
         , CancellationToken cancellationToken)
     {
         if (identidade == null) return AlteracaoRealizada.SemMudancas;

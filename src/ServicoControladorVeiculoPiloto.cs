@@ -1,5 +1,6 @@
 using Solribex.Framework.Aplicacao.Messaging;
 using Solribex.Framework.Modelo;
+using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.ComponentesTeorico;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloBase.TiposAplicacao;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.Alarmes;
 using Solribex.Maquina.Cadastro.DominioControlador.Mensagens.ModuloVeiculo.Indicadores;
@@ -14,6 +15,7 @@ using Solribex.Maquina.Mensagens.ModuloControlador.DispositivosControlando.Event
 using Solribex.Maquina.Mensagens.ModuloControlador.TiposControlador.Dados;
 using Solribex.Mathematics.Model.Dimensions.Length;
 using Solribex.Mathematics.Model.Geographic;
+using System.Collections.ObjectModel;
 
 
 namespace Solribex.Maquina.Controladores.Modelo.Veiculo;
@@ -89,7 +91,7 @@ public class ServicoControladorVeiculoPiloto : ServicoControladorEspecificoVeicu
         Dispose();
     }
 
-    public async Task TrocouStatus(Controlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> ctrl, Cadastro.DominioControlador.Mensagens.ModuloBase.ComponentesTeorico.LocalControlador secao, CancellationToken cancellationToken)
+    public async Task TrocouStatus(Controlador<MetasSensorVeiculo, MetasAlarmeVeiculo, MetasIndicadorVeiculo, ParametroTipoAplicacaoVeiculo, IndicadoresVeiculo, SensoresVeiculo, ComandoVeiculo> ctrl, LocalControlador secao, CancellationToken cancellationToken)
     {
         await Controlando(ctrl, cancellationToken).NoSync();
     }
@@ -187,7 +189,7 @@ public class ServicoControladorVeiculoPiloto : ServicoControladorEspecificoVeicu
         return AlteracaoRealizada.SemMudancas;
     }
 
-    public async Task<DomainEvent> ComandoVeiculoImportarLinhasAlterado(IdentidadeDispositivoControlando identidadeDispositivoControlando, System.Collections.ObjectModel.Collection<GeoPolyLine2D> linhasGuia, bool salvarInfoPlanejamento, CancellationToken cancellationToken)
+    public async Task<DomainEvent> ComandoVeiculoImportarLinhasAlterado(IdentidadeDispositivoControlando identidadeDispositivoControlando, Collection<GeoPolyLine2D> linhasGuia, bool salvarInfoPlanejamento, CancellationToken cancellationToken)
     {
         if (identidade == null)
             return AlteracaoRealizada.SemMudancas;
